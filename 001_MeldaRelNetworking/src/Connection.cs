@@ -16,7 +16,7 @@ namespace MeldaRel.Networking {
     /// send and receive messages to or from a peer or peers over the associated
     /// network connection.</summary>
     /// <remarks>
-    /// <para>The "tcp" and "gt" protocols are handled by MeldaRel.Networking.GTConnection.</para>
+    /// <para>The "tcp" and "gt" protocols are handled by MeldaRel.Networking.TcpConnection.</para>
     /// <para>Messages are sent as <see cref="SharedDictionary.NetworkMessage"/> objects.</para>
     /// <para>Connections are created through <see cref="GetConnection"/>, which selects
     /// the handler installed for the protocol named in the URL.</para>
@@ -65,6 +65,9 @@ namespace MeldaRel.Networking {
         /// <summary>A static, empty, read-only collection of System.Guid values.</summary>
         public static ICollection<Guid> EmptyGuidCollection;
 
+        /// <summary>The address of this machine: a URL naming it makes the first opener listen.</summary>
+        public static readonly IPAddress LocalHost = IPAddress.Loopback;
+
         static Connection() {
             EmptyGuidCollection = (new List<Guid>(0)).AsReadOnly();
             RAND_SEQ = "Ad mari usque ad mar."; 
@@ -72,8 +75,8 @@ namespace MeldaRel.Networking {
             // The dictionary must exist before InstallProtocol runs below, which locks on it and
             // adds to it.
             callbacks = new Dictionary<string, ConnectionCreationCallback>();
-            InstallProtocol("tcp", new ConnectionCreationCallback(GTConnection.CreateInstance));
-            InstallProtocol("gt", new ConnectionCreationCallback(GTConnection.CreateInstance));
+            InstallProtocol("tcp", new ConnectionCreationCallback(TcpConnection.CreateInstance));
+            InstallProtocol("gt", new ConnectionCreationCallback(TcpConnection.CreateInstance));
         }
 
         protected delegate Connection ConnectionCreationCallback(string url, System.Guid id);

@@ -167,6 +167,10 @@ namespace MeldaRel.Networking
         #endregion
 
         #region COM interfaces
+        /// <summary>The Windows sharing manager (HNetCfg.HNetShare), which holds the port mappings.</summary>
+        [ComImport, Guid("5C63C1AD-3956-4FF8-8486-40034758315B")]
+        private class NetSharingManager { }
+
         [System.Runtime.InteropServices.ComImport]
         [System.Runtime.InteropServices.GuidAttribute("33C4643C-7811-46FA-A89A-768597BD7223")]
         [System.Runtime.InteropServices.InterfaceTypeAttribute(ComInterfaceType.InterfaceIsDual)]
@@ -634,7 +638,7 @@ namespace MeldaRel.Networking
         {
             get { return this.port; }
             set {
-                if (this.port < 0 || this.port > 65535) throw new System.ArgumentOutOfRangeException("Port is outside the range 0 to 65535.");
+                if (value < 0 || value > 65535) throw new System.ArgumentOutOfRangeException("Port is outside the range 0 to 65535.");
                 lock (this.syncroot) {
                     // Same rebuild pattern as Description: a synchronous Remove, then an
                     // asynchronous Add with the new port.

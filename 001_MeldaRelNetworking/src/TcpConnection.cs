@@ -41,7 +41,7 @@ namespace MeldaRel.Networking {
 		/// </summary>
 		public static IPEndPoint ParseUrl(string url, out string password)
 		{
-            Regex r = new Regex("tcp://((?<password>[^@]*)@)?(?<host>[^:]+):(?<port>.+)");
+            Regex r = new Regex("(tcp|gt)://((?<password>[^@]*)@)?(?<host>[^:]+):(?<port>.+)");
 			Match m = r.Match(url);
             if (!m.Success)
                 throw new ArgumentException(url + " is not a valid TCP URL.");
@@ -161,7 +161,7 @@ namespace MeldaRel.Networking {
 
 		private TcpConnection server;
 		private Socket socket;
-		private WindowsFirewall firewall;
+		private Firewall firewall;
 
 		private AsyncCallback acceptor;
 		private AsyncCallback receiver;
@@ -326,7 +326,7 @@ namespace MeldaRel.Networking {
 					this.socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 					this.socket.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.Debug, 1);
 					this.socket.Bind(server);
-					firewall = new WindowsFirewall();
+					firewall = new Firewall();
 					firewall.BeginInit();
 					firewall.Description = "MeldaRel.Networking.SharedDictionary " + Url;
 					firewall.Enabled = true;
@@ -685,13 +685,13 @@ namespace MeldaRel.Networking {
 					HandleError("A network transmission error occured.", x);
 				}
 		}
-        protected override void OnConnected(SubconnectionEventArgs e)
+        internal override void OnConnected(SubconnectionEventArgs e)
         {
 			base.OnConnected(e);
 			if (null != server)
 				server.OnConnected(e);
 		}
-        protected override void OnDisconnected(SubconnectionEventArgs e)
+        internal override void OnDisconnected(SubconnectionEventArgs e)
         {
 			base.OnDisconnected(e);
 			if (null != server)
@@ -843,7 +843,7 @@ namespace MeldaRel.Networking {
 		/// containing additional subconnections closes all the subconnections.
         /// </summary>
 		/// <param name="wait">Whether or not to wait until the connection has actually been closed.</param>
-        public override void Close(bool wait)
+        internal override void Close(bool wait)
         {
 			Monitor.Enter(this);
 			bool skipWait = false;
@@ -935,7 +935,7 @@ namespace MeldaRel.Networking {
 		/// A server-side object.  Normally signalled.  When a close occurs, the object blocks until the appropriate
 		/// window of the retry logic passes.
         /// </summary>
-        public override System.Threading.WaitHandle StatusWaitHandle 
+        public System.Threading.WaitHandle StatusWaitHandle 
 		{
 			get { return this.openedClosed; }
 		}
@@ -945,7 +945,7 @@ namespace MeldaRel.Networking {
 		/// the specified subconnection on the next set operation.
 		/// </summary>
 		/// <param name="subconnection">Globally unique identifier of the subconnection.</param>
-		public override void Connect(Guid subconnection)
+		public void Connect(Guid subconnection)
 		{
 			bool connected = false;
 			lock(InnerSubconnectionList) {
@@ -968,7 +968,7 @@ namespace MeldaRel.Networking {
 		/// the specified subconnection on the next set operation.
 		/// </summary>
 		/// <param name="subconnection">Globally unique identifier of the subconnection.</param>
-		public override void Disconnect(Guid subconnection)
+		public void Disconnect(Guid subconnection)
 		{
 			bool disconnected = false;
 			lock(InnerSubconnectionList) {
@@ -994,7 +994,7 @@ namespace MeldaRel.Networking {
 		/// the connection if it is already open.
 		/// </remarks>
 		/// <param name="wait">Whether or not to wait for the connection to be opened before returning control to the caller.</param>
-		public override void Open(bool wait)
+		internal override void Open(bool wait)
 		{
 			this.Close(wait);
 
@@ -1031,7 +1031,7 @@ namespace MeldaRel.Networking {
 		/// <param name="encrypted">Whether or not the buffer of data should be encrypted if at all possible.</param>
 		/// <param name="exclusions">Any subconnections that should not receive this message.</param>
 		/// <param name="inclusions">Any subconnections that would not normally receive this message but should.</param>
-		public override void Send(byte[] buffer, int index, int count, bool encrypted, ICollection<Guid> exclusions, ICollection<Guid> inclusions) {
+		public void Send(byte[] buffer, int index, int count, bool encrypted, ICollection<Guid> exclusions, ICollection<Guid> inclusions) {
 			if (Status != ConnectionStatus.Opened)
 				return;
 			if(String.Empty != password)
@@ -1061,6 +1061,26 @@ namespace MeldaRel.Networking {
 			}
 			foreach(TcpConnection link in downs)
 				link.Send(buffer, index, count, encrypted);
+		}
+	
+		/// <summary>Messages are written to the socket as they are sent, so there is nothing to flush.</summary>
+		internal override void Flush() { }
+
+		/// <summary>TCP has no best-effort channel: unreliable sends go the reliable way.</summary>
+		public override bool SupportsUnreliable { get { return false; } }
+
+		internal override void Send(SharedDictionary.NetworkMessage message, bool encrypted, ICollection<Guid> exclusions, ICollection<Guid> inclusions) {
+			byte[] buf = new MeldaRel.Networking.Internals.ComAwareBinaryFormatter().Serialize(message);
+			Send(buf, 0, buf.Length, encrypted, exclusions, inclusions);
+		}
+		internal override void SendAll(SharedDictionary.NetworkMessage message, bool encrypted, ICollection<Guid> exclusions) {
+			Send(message, encrypted, exclusions, null);
+		}
+		internal override void SendUnreliable(SharedDictionary.NetworkMessage message, bool encrypted, ICollection<Guid> exclusions, ICollection<Guid> inclusions) {
+			Send(message, encrypted, exclusions, inclusions);
+		}
+		internal override void SendAllUnreliable(SharedDictionary.NetworkMessage message, bool encrypted, ICollection<Guid> exclusions) {
+			Send(message, encrypted, exclusions, null);
 		}
 	}
 }

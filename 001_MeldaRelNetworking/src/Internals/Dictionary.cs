@@ -199,7 +199,7 @@ namespace MeldaRel.Networking.Internals {
                     else
                     {
                         attr = true;
-                        lhs = l.Substring(1);
+                        lhs = l;
                     }
                     op = 0;
                     rx = null;
@@ -838,7 +838,7 @@ namespace MeldaRel.Networking.Internals {
                     this.hasIndex = true;
                     this.root = sb.ToString(0, hashPos);
                     // Look ahead
-                    if (hashPos < sb.Length - 2)
+                    if (hashPos < sb.Length - 1)
                     {
                         this.indexedFromEnd = ('-' == sb[hashPos + 1]);
                         int k = hashPos + (this.indexedFromEnd ? 2 : 1);
@@ -1470,18 +1470,15 @@ namespace MeldaRel.Networking.Internals {
             get { return notifQ; }
         }
 
-        private void notifQ_ItemQueued(object sender, EventArgs e)
+        private void notifQ_ItemQueued(object sender, WorkQueueEventArgs e)
         {
-            // The queued item may be removed before this handler
-            // gets around to running.  We address this by using
-            // a try / catch block to dequeue an item and proceeding
-            // if and only if we successfully removed an item *and*
-            // that item is non-null after the cast.
-            INotification n = null;
-            try { n = notifQ.Dequeue() as INotification; }
-            catch (InvalidOperationException) { n = null; }
-            if (null != n)
-                n.Invoke();
+            // The queue hands over the batch it dequeued; invoke each notification in order.
+            foreach (object o in e.DequeuedObjects)
+            {
+                INotification n = o as INotification;
+                if (null != n)
+                    n.Invoke();
+            }
         }
 
         protected void SuspendNotifications()
@@ -1517,7 +1514,7 @@ namespace MeldaRel.Networking.Internals {
             subscriptions = new ArrayList();
             notifQ = new WorkQueue();
             notifQ.Name = "notifQ";
-            notifQ.ItemQueued += new EventHandler(notifQ_ItemQueued);
+            notifQ.ItemQueued += new WorkQueueEventHandler(notifQ_ItemQueued);
         }
 
         protected ArrayList Subscriptions
@@ -1794,9 +1791,9 @@ namespace MeldaRel.Networking.Internals {
                             return e.Attributes[p.AttributeName];
                         else
                         {
-                            for (int i = p.Root.LastIndexOf('/') - 1; i > 0; i = p.Root.LastIndexOf('/', i))
+                            for (int i = p.Root.LastIndexOf('/'); i > 0; i = p.Root.LastIndexOf('/', i - 1))
                             {
-                                string parent = p.Root.Substring(0, i + 1);
+                                string parent = p.Root.Substring(0, i);
                                 e = items[parent] as Entry;
                                 if (null != e && e.DefinesAttribute(p.AttributeName))
                                     return e.Attributes[p.AttributeName];

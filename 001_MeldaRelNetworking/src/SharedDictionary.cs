@@ -1,0 +1,146 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Threading;
+using MeldaRel.Networking.Internals;
+
+namespace MeldaRel.Networking {
+    /// <summary>
+    /// A dictionary of values by path that is kept in step with every other SharedDictionary
+    /// opened on the same Url: the first to open a URL on this machine listens, the others
+    /// connect to it, and each change made in one is sent to all the others.
+    /// </summary>
+    public class SharedDictionary : Dictionary {
+        /// <summary>How long Open waits for the connection before giving up.</summary>
+        private const int OPEN_TIMEOUT = 30000;
+
+        internal enum MessageKind { Set, Remove, Contents }
+
+        /// <summary>What dictionaries send each other over their <see cref="Connection"/>.</summary>
+        [Serializable] public class NetworkMessage {
+            internal readonly MessageKind Kind;
+            internal readonly string Path;
+            internal readonly SerializedObject Value;
+            internal readonly Guid Sender;
+
+            internal NetworkMessage(MessageKind kind, string path, SerializedObject value, Guid sender) {
+                Kind = kind;
+                Path = path;
+                Value = value;
+                Sender = sender;
+            }
+        }
+
+        private readonly Guid id = Guid.NewGuid();
+        private readonly ComAwareBinaryFormatter fmt = new ComAwareBinaryFormatter();
+        private readonly ManualResetEvent ready = new ManualResetEvent(false);
+        private string url;
+        private Connection connection;
+
+        /// <summary>This dictionary's id: the sender of its changes and its connection's id.</summary>
+        public Guid Id { get { return id; } }
+
+        /// <summary>Where Open connects, e.g. "tcp://[password@]localhost:name".</summary>
+        public string Url {
+            get { return url; }
+            set { url = value; }
+        }
+
+        /// <summary>
+        /// Connects to Url and returns once this dictionary listens, or is connected and holds
+        /// the current contents, or has failed.
+        /// </summary>
+        public void Open() {
+            Close();
+            connection = Connection.GetConnection(url, id);
+            connection.Opened += new EventHandler<EventArgs>(connection_Opened);
+            connection.Closed += new EventHandler<DisconnectedEventArgs>(connection_Closed);
+            connection.Connected += new EventHandler<SubconnectionEventArgs>(connection_Connected);
+            connection.Disconnected += new EventHandler<SubconnectionEventArgs>(connection_Disconnected);
+            connection.Received += new EventHandler<ConnectionReceivedEventArgs>(connection_Received);
+            ready.Reset();
+            connection.Open(false);
+            ready.WaitOne(OPEN_TIMEOUT, false);
+        }
+
+        private void Close() {
+            if (null != connection) {
+                connection.Close(false);
+                connection.Dispose();
+                connection = null;
+            }
+        }
+
+        public object this[string path] {
+            get { return this[new Path(path)]; }
+            set {
+                this[new Path(path), id] = value;
+                Send(new NetworkMessage(MessageKind.Set, path, new SerializedObject(fmt, value), id), null);
+            }
+        }
+
+        public bool Contains(string path) {
+            return Contains(new Path(path));
+        }
+
+        private void Send(NetworkMessage m, ICollection<Guid> exclusions) {
+            Connection c = connection;
+            if (null != c) c.SendAll(m, true, exclusions);
+        }
+
+        private void connection_Opened(object sender, EventArgs e) {
+            if (ConnectionType.Server == connection.ConnectionType) ready.Set();
+        }
+
+        private void connection_Closed(object sender, DisconnectedEventArgs e) {
+            ready.Set();
+        }
+
+        /// <summary>The listening side hands a newcomer the current contents.</summary>
+        private void connection_Connected(object sender, SubconnectionEventArgs e) {
+            if (ConnectionType.Server != connection.ConnectionType) return;
+            List<Guid> others = new List<Guid>(connection.Subconnections);
+            others.Remove(e.Subconnection);
+            SerializedObject contents;
+            lock (SyncRoot) {
+                ArrayList entries = new ArrayList();
+                foreach (Entry x in (IEnumerable)this[new Path("*")]) entries.Add(x);
+                contents = new SerializedObject(fmt, new Vector(entries.ToArray()));
+            }
+            connection.SendAll(new NetworkMessage(MessageKind.Contents, null, contents, id), true, others);
+        }
+
+        /// <summary>The entries a leaving dictionary marked transient go with it.</summary>
+        private void connection_Disconnected(object sender, SubconnectionEventArgs e) {
+            ICollection transients = FindTransients(e.Subconnection);
+            Prune(transients);
+            foreach (Entry x in transients)
+                Send(new NetworkMessage(MessageKind.Remove, x.Path, null, e.Subconnection), null);
+        }
+
+        private void connection_Received(object sender, ConnectionReceivedEventArgs e) {
+            NetworkMessage m = fmt.Deserialize(e.Buffer, e.Offset, e.Count) as NetworkMessage;
+            if (null == m) return;
+            switch (m.Kind) {
+                case MessageKind.Contents:
+                    Adopt((IEnumerable)m.Value.GetObject(fmt), id);
+                    ready.Set();
+                    return;
+                case MessageKind.Set:
+                    this[new Path(m.Path), m.Sender] = m.Value.GetObject(fmt);
+                    break;
+                case MessageKind.Remove:
+                    Remove(new Path(m.Path), m.Sender);
+                    break;
+            }
+            // The listening side relays a client's change to the other clients.
+            if (ConnectionType.Server == connection.ConnectionType)
+                Send(m, new Guid[] { e.RemoteId });
+        }
+
+        protected override void Dispose(bool disposing) {
+            if (disposing) Close();
+            base.Dispose(disposing);
+        }
+    }
+}
