@@ -140,6 +140,9 @@ namespace ItemTemplate
 			this.colour = new ColourGenerator(
 				Color.FromArgb((int)colortemp["red"],
 				(int)colortemp["green"], (int)colortemp["blue"]));
+			// A slave's tile takes the place's colour, so it is made once Colour is set.
+			if (!master)
+				this.tile = new SlaveTile(this);
 			//Name of the user who shared this tile.
 			Map shared = ((Map)this.sd[this.key]);
 			string owner_key = (string)shared["owner"];
@@ -213,7 +216,7 @@ namespace ItemTemplate
 		{
 			//We are notified when something in the messages dictionary
 			//has changed.
-			if (e.Reason == SubscriptionNotification.Added)
+			if (e.Reason == SubscriptionNotification.Add)
 			{
 				// Other reasons, such as removal or update, are ignored, so the tile only moves
 				// forward to new messages.
