@@ -226,8 +226,6 @@ namespace MeldaRel.Phidgets
         }
     }
 
-    public delegate void ServoEventHandler(object sender, ServoEventArgs e);
-
     public class ServoEventArgs : EventArgs
     {
         public int Index;
