@@ -205,8 +205,8 @@ namespace MeldaRel.Tests {
                 Assert.True(r.WaitFor(e => "weather".Equals(e.Value)));
                 Assert.True(r.WaitFor(e => e.HasIndex && "hi".Equals(e.Value)));
                 Assert.True(Recorder.Until(() => "weather".Equals(a["/chat/topic"])));
-                Assert.Equal("green", b["/chat/topic.colour"]);
-                Assert.Equal("hi", server["/chat/line#0"]);
+                Assert.True(Recorder.Until(() => "green".Equals(b["/chat/topic.colour"])));
+                Assert.True(Recorder.Until(() => server.Contains("/chat/line") && "hi".Equals(server["/chat/line#0"])));
             }
         }
 

@@ -75,7 +75,8 @@ namespace MeldaRel.Networking {
             get { return this[new Path(path)]; }
             set {
                 this[new Path(path), id] = value;
-                Send(new NetworkMessage(MessageKind.Set, path, new SerializedObject(fmt, value), id), null);
+                if (null != connection)
+                    Send(new NetworkMessage(MessageKind.Set, path, new SerializedObject(fmt, value), id), null);
             }
         }
 
