@@ -81,32 +81,31 @@ namespace MeldaRel.Phidgets
         }
     }
 
-    /// <summary>A digital input of an interface kit.</summary>
-    public class InterfaceKitInput
+    /// <summary>One numbered input, output or sensor of an interface kit.</summary>
+    public abstract class InterfaceKitChannel
     {
-        private readonly IPhidgetInterfaceKit kit;
-        private readonly int index;
+        internal readonly IPhidgetInterfaceKit kit;
+        internal readonly int index;
 
-        internal InterfaceKitInput(IPhidgetInterfaceKit kit, int index)
+        internal InterfaceKitChannel(IPhidgetInterfaceKit kit, int index)
         {
             this.kit = kit;
             this.index = index;
         }
+    }
+
+    /// <summary>A digital input of an interface kit.</summary>
+    public class InterfaceKitInput : InterfaceKitChannel
+    {
+        internal InterfaceKitInput(IPhidgetInterfaceKit kit, int index) : base(kit, index) { }
 
         public bool State { get { return kit.get_InputState(index); } }
     }
 
     /// <summary>A digital output of an interface kit.</summary>
-    public class InterfaceKitOutput
+    public class InterfaceKitOutput : InterfaceKitChannel
     {
-        private readonly IPhidgetInterfaceKit kit;
-        private readonly int index;
-
-        internal InterfaceKitOutput(IPhidgetInterfaceKit kit, int index)
-        {
-            this.kit = kit;
-            this.index = index;
-        }
+        internal InterfaceKitOutput(IPhidgetInterfaceKit kit, int index) : base(kit, index) { }
 
         public bool State
         {
@@ -116,16 +115,9 @@ namespace MeldaRel.Phidgets
     }
 
     /// <summary>An analog sensor of an interface kit.</summary>
-    public class InterfaceKitSensor
+    public class InterfaceKitSensor : InterfaceKitChannel
     {
-        private readonly IPhidgetInterfaceKit kit;
-        private readonly int index;
-
-        internal InterfaceKitSensor(IPhidgetInterfaceKit kit, int index)
-        {
-            this.kit = kit;
-            this.index = index;
-        }
+        internal InterfaceKitSensor(IPhidgetInterfaceKit kit, int index) : base(kit, index) { }
 
         public int Value { get { return kit.get_SensorValue(index); } }
 
