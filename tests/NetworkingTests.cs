@@ -77,6 +77,8 @@ namespace MeldaRel.Tests {
                 Assert.Equal("changed", sd["/v#1"]);
                 Assert.Equal(1, new Dictionary.Path("/v#1").Index);
                 Assert.Equal(12, new Dictionary.Path("/v#12").Index);
+                sd["/v#1.colour"] = "red";
+                Assert.Equal("red", sd["/v.colour"]);
             }
         }
 
@@ -112,8 +114,12 @@ namespace MeldaRel.Tests {
                 Assert.Equal(new[] { "/x/num", "/x/numtext" }, Paths(sd["/x/*|.colour is not defined"]));
                 Assert.Equal(new[] { "/x/text" }, Paths(sd["/x/*|value starts with `TW`"]));
                 Assert.Equal(new[] { "/x/text" }, Paths(sd["/x/*|.colour is `red`"]));
-                Dictionary.Path p = new Dictionary.Path("/x/*|.colour is defined");
-                Assert.Equal(p.ToString(), new Dictionary.Path(p.ToString()).ToString());
+                sd["/y/plain"] = "red";
+                Assert.False(sd.Contains("/y/*|.colour is `red`"));
+                foreach (string clause in new[] { ".colour is defined", "value does not contain exact substring `w`" }) {
+                    Dictionary.Path p = new Dictionary.Path("/x/*|" + clause);
+                    Assert.Equal(p.ToString(), new Dictionary.Path(p.ToString()).ToString());
+                }
                 Assert.Throws<ArgumentException>(() => new Dictionary.Path("/x/*|value frobs"));
             }
         }

@@ -124,7 +124,7 @@ namespace MeldaRel.Networking.Internals {
                                                                     "contains substring `{0}`",
                                                                     "does not contain substring `{0}`",
                                                                     "contains exact substring `{0}`", //10
-                                                                    "does not contain exactly substring `{0}`",
+                                                                    "does not contain exact substring `{0}`",
                                                                     "is empty vector",
                                                                     "is not empty vector",
                                                                     null,
@@ -351,8 +351,8 @@ namespace MeldaRel.Networking.Internals {
                     bool rc;
 
                     // If we're supposed to look at a specific attribute, get its
-                    // value.  If not, get the value of the entry itself.
-                    object o =  (attr & e.DefinesAttribute(lhs)) ? e.Attributes[lhs] : e.Value;
+                    // value (null where it is not defined).  If not, get the value of the entry itself.
+                    object o = attr ? (e.DefinesAttribute(lhs) ? e.Attributes[lhs] : null) : e.Value;
 
                     string s = null != o ? o.ToString() : String.Empty;
 
@@ -828,7 +828,10 @@ namespace MeldaRel.Networking.Internals {
                 if (-1 != hashPos && -1 != dotPos)
                 {
                     if (hashPos < dotPos)
+                    {
                         sb.Remove(hashPos, dotPos - hashPos);
+                        dotPos = hashPos;
+                    }
                     else
                         sb.Remove(hashPos, sb.Length - hashPos);
                     hashPos = -1;
