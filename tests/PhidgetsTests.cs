@@ -215,25 +215,26 @@ namespace MeldaRel.Tests {
                 shared.Location = "lab";
             }
             ServoBoard board = new ServoBoard(81);
-            using (Servo servo = new Servo()) {
-                servo.SharePhidget = true;
-                servo.PositionChange += (s, e) => { };
-                Driver.Plug(board);
-                using (SharedDictionary watcher = new SharedDictionary())
-                using (RemoteServo remote = new RemoteServo()) {
-                    watcher.Url = url;
-                    watcher.Open();
-                    Assert.Equal(4, watcher["/sharedphidgets/phidgetservo/81/motorsCount"]);
-                    Assert.Equal("Ann", watcher["/sharedphidgets/owner"]);
-                    remote.SharedDictionaryURL = url;
-                    remote.RemotePhidgetSerial = "81";
-                    remote.setPosition(0, 120f);
-                    Assert.True(Recorder.Until(() => board.get_MotorPosition(0) == 120f));
-                    Assert.True(Recorder.Until(() => watcher.Contains("/sharedphidgets/phidgetservo/81/motor/current/0")
-                        && 120f.Equals(watcher["/sharedphidgets/phidgetservo/81/motor/current/0"])));
+            Driver.Plug(board);
+            try {
+                using (Servo servo = new Servo()) {
+                    servo.SharePhidget = true;
+                    servo.PositionChange += (s, e) => { };
+                    using (SharedDictionary watcher = new SharedDictionary())
+                    using (RemoteServo remote = new RemoteServo()) {
+                        watcher.Url = url;
+                        watcher.Open();
+                        Assert.Equal(4, watcher["/sharedphidgets/phidgetservo/81/motorsCount"]);
+                        Assert.Equal("Ann", watcher["/sharedphidgets/owner"]);
+                        remote.SharedDictionaryURL = url;
+                        remote.RemotePhidgetSerial = "81";
+                        remote.setPosition(0, 120f);
+                        Assert.True(Recorder.Until(() => board.get_MotorPosition(0) == 120f));
+                        Assert.True(Recorder.Until(() => watcher.Contains("/sharedphidgets/phidgetservo/81/motor/current/0")
+                            && 120f.Equals(watcher["/sharedphidgets/phidgetservo/81/motor/current/0"])));
+                    }
                 }
-                Driver.Unplug(board);
-            }
+            } finally { Driver.Unplug(board); }
         }
     }
 }

@@ -35,7 +35,7 @@ namespace PhidgetsExample {
 
             Form form = new Form();
             form.Text = "MeldaRel.Phidgets";
-            form.ClientSize = new System.Drawing.Size(1000, 720);
+            form.ClientSize = new System.Drawing.Size(1140, 780);
             form.Controls.Add(panel);
             Application.Run(form);
         }

@@ -123,9 +123,9 @@ namespace MeldaRel.Phidgets
             base.Dispose(disposing);
         }
 
-        /// <summary>Publishes the board's state in the shared dictionary when set before it attaches.</summary>
+        /// <summary>Publishes the board's state in the shared dictionary.</summary>
         [DefaultValue(false)]
-        public bool SharePhidget
+        public virtual bool SharePhidget
         {
             get { return sharePhidget; }
             set { sharePhidget = value; }

@@ -91,6 +91,12 @@ namespace MeldaRel.Phidgets
             if (MotorPositionChange != null) MotorPositionChange(this, e);
         }
 
+        /// <summary>Set after the board attached, sharing starts at once.</summary>
+        public override bool SharePhidget
+        {
+            set { base.SharePhidget = value; if (Attached) init(); }
+        }
+
         /// <summary>
         /// Motors must exist before init(), because init() publishes Motors.Count.
         /// </summary>
