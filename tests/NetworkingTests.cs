@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Threading;
+using System.Threading.Tasks;
 using MeldaRel.Networking;
 using MeldaRel.Networking.Internals;
 using Xunit;
@@ -16,8 +17,8 @@ namespace MeldaRel.Tests {
         public bool WaitFor(Func<SubscriptionEventArgs, bool> match) {
             return Until(() => { lock (Events) return Events.Any(match); });
         }
-        public static bool Until(Func<bool> condition) {
-            for (int i = 0; i < 200 && !condition(); i++) Thread.Sleep(50);
+        public static bool Until(Func<bool> condition, int tries = 200) {
+            for (int i = 0; i < tries && !condition(); i++) Thread.Sleep(50);
             return condition();
         }
     }
@@ -251,6 +252,57 @@ namespace MeldaRel.Tests {
                 Assert.Equal("Ann", stays["/people/ann"]);
             }
         }
+
+        [Fact]
+        public void ChangesSetJustBeforeDisposeReachTheOthers() {
+            string url = "tcp://localhost:dispose-test-" + Guid.NewGuid().ToString("N");
+            using (SharedDictionary server = Open(url)) {
+                SharedDictionary leaves = Open(url);
+                for (int i = 1; i <= 5; i++) leaves["/k" + i] = i;
+                leaves.Dispose();
+                Assert.True(Recorder.Until(() => Enumerable.Range(1, 5).All(i => server.Contains("/k" + i))));
+            }
+        }
+
+        [Fact]
+        public void UrlNamingThisMachineListensThenConnects() {
+            string url = "tcp://" + Dns.GetHostName() + ":hostname-test-" + Guid.NewGuid().ToString("N");
+            using (SharedDictionary first = Open(url))
+            using (SharedDictionary next = Open(url)) {
+                next["/x"] = 1;
+                Assert.True(Recorder.Until(() => first.Contains("/x")));
+            }
+        }
+
+        [Fact]
+        public void WhenTheListenerLeavesTheOthersShareOn() {
+            string name = "leave-test-" + Guid.NewGuid().ToString("N");
+            SharedDictionary listener = Open("tcp://localhost:" + name);
+            using (SharedDictionary a = Open("tcp://localhost:" + name))
+            using (SharedDictionary b = Open("tcp://localhost:" + name)) {
+                a["/before"] = 1;
+                Assert.True(Recorder.Until(() => b.Contains("/before")));
+                listener.Dispose();
+                // one of them listens after the retry, at most RETRY_TIMER_DELAY later
+                Assert.True(Recorder.Until(() => { a["/after"] = 2; return b.Contains("/after"); }, 600));
+                Assert.Equal(1, a["/before"]);
+                Assert.Equal(1, b["/before"]);
+                using (SharedDictionary wrong = Open("tcp://guess@localhost:" + name))
+                    Assert.False(wrong.Contains("/before"));
+            }
+        }
+
+        [Fact]
+        public void ListenerAndClientsJoinAndLeaveTogether() {
+            string url = "tcp://localhost:together-test-" + Guid.NewGuid().ToString("N");
+            SharedDictionary listener = Open(url);
+            listener["/kept"] = "value";
+            SharedDictionary[] all = new SharedDictionary[4];
+            all[3] = listener;
+            Parallel.For(0, 3, i => all[i] = Open(url));
+            Assert.All(all, d => Assert.Equal("value", d["/kept"]));
+            Parallel.ForEach(all, d => d.Dispose());
+        }
     }
 
     public class ConnectionTests {
@@ -274,14 +326,14 @@ namespace MeldaRel.Tests {
             string password;
             IPEndPoint ep = TcpConnection.ParseUrl("tcp://pass@localhost:6113", out password);
             Assert.Equal("pass", password);
-            Assert.Equal(IPAddress.Loopback, ep.Address);
+            Assert.Equal(Connection.LocalHost, ep.Address);
             Assert.Equal(6113, ep.Port);
             int named = TcpConnection.ParseUrl("tcp://localhost: Demo ", out password).Port;
             Assert.Equal(0x8000 | (Connection.HashString("demo") & 0x7fff), named);
             Assert.Equal("", password);
             Assert.Equal(named, TcpConnection.ParseUrl("tcp://127.0.0.1:demo", out password).Port);
-            Assert.Equal("tcp://127.0.0.1:6113", TcpConnection.NumericalizeUrl("tcp://localhost:6113"));
-            Assert.Equal("tcp://pw@127.0.0.1:99999".Replace("99999", named.ToString()), TcpConnection.NumericalizeUrl("tcp://pw@localhost:demo"));
+            Assert.Equal("tcp://" + Connection.LocalHost + ":6113", TcpConnection.NumericalizeUrl("tcp://localhost:6113"));
+            Assert.Equal("tcp://pw@" + Connection.LocalHost + ":" + named, TcpConnection.NumericalizeUrl("tcp://pw@localhost:demo"));
             Assert.EndsWith(":6113", TcpConnection.FormatUrl(new IPEndPoint(IPAddress.Loopback, 6113), "a@b"));
             Assert.StartsWith("tcp://ab@", TcpConnection.FormatUrl(new IPEndPoint(IPAddress.Loopback, 6113), "a@b"));
             Assert.Throws<ArgumentException>(() => TcpConnection.ParseUrl("http://localhost:80", out password));

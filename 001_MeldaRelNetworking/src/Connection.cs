@@ -65,8 +65,14 @@ namespace MeldaRel.Networking {
         /// <summary>A static, empty, read-only collection of System.Guid values.</summary>
         public static ICollection<Guid> EmptyGuidCollection;
 
-        /// <summary>The address of this machine: a URL naming it makes the first opener listen.</summary>
-        public static readonly IPAddress LocalHost = IPAddress.Loopback;
+        /// <summary>The address of this machine, the first its host name resolves to (the loopback
+        /// where it does not resolve): a URL naming it makes the first opener listen.</summary>
+        public static readonly IPAddress LocalHost = GetLocalHost();
+
+        private static IPAddress GetLocalHost() {
+            try { return Dns.GetHostEntry(Dns.GetHostName()).AddressList[0]; }
+            catch (Exception) { return IPAddress.Loopback; }
+        }
 
         static Connection() {
             EmptyGuidCollection = (new List<Guid>(0)).AsReadOnly();
@@ -372,7 +378,7 @@ namespace MeldaRel.Networking {
         protected void SetStatus(ConnectionStatus value) { status = value; }
 
         /// <summary>The explicitly-settable list of peers in this session.</summary>
-        protected ICollection<Guid> InnerSubconnectionList {
+        protected internal ICollection<Guid> InnerSubconnectionList {
             // The list returned here is the same one that Subconnections wraps, so derived classes
             // change the public view through it.
             get { return clientList; }
@@ -413,22 +419,26 @@ namespace MeldaRel.Networking {
         internal virtual void OnClosed(DisconnectedEventArgs e) {
             // The list is cleared before handlers run, so a Closed handler sees Subconnections
             // already empty.
-            clientList.Clear();
+            lock (clientList) clientList.Clear();
             if (null != Closed) Closed(this, e);
         }
         internal virtual void OnConnected(SubconnectionEventArgs e) {
             // A repeated Connected event for the same peer does not add a duplicate, but the
             // handlers are still raised.
-            if (!clientList.Contains(e.Subconnection)) {
-                clientList.Add(e.Subconnection);
+            lock (clientList) {
+                if (!clientList.Contains(e.Subconnection)) {
+                    clientList.Add(e.Subconnection);
+                }
             }
             if (null != Connected) Connected(this, e);
         }
         internal virtual void OnDisconnected(SubconnectionEventArgs e) {
             // Removing a peer that is not in the list does nothing, but Disconnected is still
             // raised.
-            clientList.Remove(e.Subconnection);
-            Debug.Assert(!clientList.Contains(e.Subconnection));
+            lock (clientList) {
+                clientList.Remove(e.Subconnection);
+                Debug.Assert(!clientList.Contains(e.Subconnection));
+            }
             if (null != Disconnected) Disconnected(this, e);
         }
         internal virtual void OnOpened(EventArgs e) {

@@ -63,20 +63,25 @@ namespace MeldaRel.Networking {
             ready.WaitOne(OPEN_TIMEOUT, false);
         }
 
+        /// <summary>Sends what is still on its way, then leaves; events that arrive later are ignored.</summary>
         private void Close() {
-            if (null != connection) {
-                connection.Close(false);
-                connection.Dispose();
+            Connection c = connection;
+            if (null != c) {
                 connection = null;
+                c.Flush();
+                c.Close(false);
+                c.Dispose();
             }
         }
 
         public object this[string path] {
             get { return this[new Path(path)]; }
             set {
-                this[new Path(path), id] = value;
-                if (null != connection)
-                    Send(new NetworkMessage(MessageKind.Set, path, new SerializedObject(fmt, value), id), null);
+                lock (SyncRoot) {
+                    this[new Path(path), id] = value;
+                    if (null != connection)
+                        Send(new NetworkMessage(MessageKind.Set, path, new SerializedObject(fmt, value), id), null);
+                }
             }
         }
 
@@ -90,53 +95,67 @@ namespace MeldaRel.Networking {
         }
 
         private void connection_Opened(object sender, EventArgs e) {
-            if (ConnectionType.Server == connection.ConnectionType) ready.Set();
+            if (ConnectionType.Server == ((Connection)sender).ConnectionType) ready.Set();
         }
 
+        /// <summary>A connection this dictionary did not close opens again: it listens, or connects to whoever listens now.</summary>
         private void connection_Closed(object sender, DisconnectedEventArgs e) {
+            e.Retry = sender == connection;
             ready.Set();
         }
 
-        /// <summary>The listening side hands a newcomer the current contents.</summary>
+        /// <summary>
+        /// The listening side hands a newcomer the current contents, addressed to it by its id.
+        /// Changes are made and sent under SyncRoot, so that each reaches a newcomer in its contents or after them.
+        /// </summary>
         private void connection_Connected(object sender, SubconnectionEventArgs e) {
-            if (ConnectionType.Server != connection.ConnectionType) return;
-            List<Guid> others = new List<Guid>(connection.Subconnections);
+            Connection c = (Connection)sender;
+            if (c != connection || ConnectionType.Server != c.ConnectionType) return;
+            List<Guid> others;
+            lock (c.InnerSubconnectionList) others = new List<Guid>(c.Subconnections);
             others.Remove(e.Subconnection);
             SerializedObject contents;
             lock (SyncRoot) {
                 ArrayList entries = new ArrayList();
                 foreach (Entry x in (IEnumerable)this[new Path("*")]) entries.Add(x);
                 contents = new SerializedObject(fmt, new Vector(entries.ToArray()));
+                c.SendAll(new NetworkMessage(MessageKind.Contents, e.Subconnection.ToString(), contents, id), true, others);
             }
-            connection.SendAll(new NetworkMessage(MessageKind.Contents, null, contents, id), true, others);
         }
 
         /// <summary>The entries a leaving dictionary marked transient go with it.</summary>
         private void connection_Disconnected(object sender, SubconnectionEventArgs e) {
-            ICollection transients = FindTransients(e.Subconnection);
-            Prune(transients);
-            foreach (Entry x in transients)
-                Send(new NetworkMessage(MessageKind.Remove, x.Path, null, e.Subconnection), null);
+            if (sender != connection) return;
+            lock (SyncRoot) {
+                ICollection transients = FindTransients(e.Subconnection);
+                Prune(transients);
+                foreach (Entry x in transients)
+                    Send(new NetworkMessage(MessageKind.Remove, x.Path, null, e.Subconnection), null);
+            }
         }
 
         private void connection_Received(object sender, ConnectionReceivedEventArgs e) {
+            if (sender != connection) return;
             NetworkMessage m = fmt.Deserialize(e.Buffer, e.Offset, e.Count) as NetworkMessage;
             if (null == m) return;
-            switch (m.Kind) {
-                case MessageKind.Contents:
-                    Adopt((IEnumerable)m.Value.GetObject(fmt), id);
-                    ready.Set();
-                    return;
-                case MessageKind.Set:
-                    this[new Path(m.Path), m.Sender] = m.Value.GetObject(fmt);
-                    break;
-                case MessageKind.Remove:
-                    Remove(new Path(m.Path), m.Sender);
-                    break;
+            lock (SyncRoot) {
+                switch (m.Kind) {
+                    case MessageKind.Contents:
+                        if (id.ToString() != m.Path) return;   // another newcomer's, sent while this one joined
+                        Adopt((IEnumerable)m.Value.GetObject(fmt), id);
+                        ready.Set();
+                        return;
+                    case MessageKind.Set:
+                        this[new Path(m.Path), m.Sender] = m.Value.GetObject(fmt);
+                        break;
+                    case MessageKind.Remove:
+                        Remove(new Path(m.Path), m.Sender);
+                        break;
+                }
+                // The listening side relays a client's change to the other clients.
+                if (ConnectionType.Server == ((Connection)sender).ConnectionType)
+                    Send(m, new Guid[] { e.RemoteId });
             }
-            // The listening side relays a client's change to the other clients.
-            if (ConnectionType.Server == connection.ConnectionType)
-                Send(m, new Guid[] { e.RemoteId });
         }
 
         protected override void Dispose(bool disposing) {

@@ -141,6 +141,8 @@ namespace MeldaRel.Networking {
 
 		private const int ZOMBIEKILL_TIMEOUT = 30000;
 
+		private const int FLUSH_TIMEOUT = 10000;
+
 		private enum WireProtocolMessageType
 		{
 			None = 0x0,
@@ -206,6 +208,8 @@ namespace MeldaRel.Networking {
 
 		private bool insideReceive;
 		private bool closeCalledInsideReceive;
+
+		private int pendingSends;
 
 		/// <summary>
 		/// Constructs a connection based on what would normally be the listening/server socket,
@@ -294,8 +298,11 @@ namespace MeldaRel.Networking {
 				{
 					len &= 0xfffffff;
 					socket.BeginSend(BitConverter.GetBytes(len | ((int)type << 28)), 0, 4, SocketFlags.None, sender, socket);
-					if (0 < len)
+					pendingSends++;
+					if (0 < len) {
 						socket.BeginSend(data, ofs, len, SocketFlags.None, sender, socket);
+						pendingSends++;
+					}
 				}
 			}
 			catch (Exception x)
@@ -309,6 +316,10 @@ namespace MeldaRel.Networking {
 			}
 			catch(Exception) {
 			}
+			lock (this) {
+				pendingSends--;
+				Monitor.PulseAll(this);
+			}
 		}
 		private void retryTimer_Elapsed(object state) {
 			IPEndPoint ep = ParseUrl(Url, out this.password);
@@ -316,6 +327,10 @@ namespace MeldaRel.Networking {
 
 			bool gotLock = false;
 			Monitor.Enter(this);
+			if (ConnectionStatus.Closed == Status) {	// closed before the retry came due
+				Monitor.Exit(this);
+				return;
+			}
 			bool fallbackToClientMode = !isLocal;
 			SetConnectionType(ConnectionType.None);
 			if (isLocal)
@@ -699,17 +714,24 @@ namespace MeldaRel.Networking {
 		}
 
 		private int insideHandleErrorFlag;
+		private void CloseSocket()
+		{
+			lock (this)
+				if(null != socket) {
+					socket.Close();
+					socket = null;
+				}
+		}
         private void HandleError(string message, Exception innerException)
         {
-			if(ConnectionStatus.Closed == Status)
+			if(ConnectionStatus.Closed == Status) {
+				CloseSocket(); // a disposed connection still closes its socket once the peer has closed
 				return;
+			}
 			if (0 != Interlocked.Exchange(ref this.insideHandleErrorFlag, 1))
 				return;
 
-			if(null != socket) {
-				socket.Close();
-				socket = null;
-			}
+			CloseSocket();
 			if(null != firewall) {
 				firewall.Dispose();
 				firewall = null;
@@ -854,16 +876,17 @@ namespace MeldaRel.Networking {
 						retryTimer.Dispose();
 						retryTimer = null;
 					}
-                    if (ConnectionType.Client == this.ConnectionType && ConnectionStatus.Opening != Status)
+                    if (ConnectionType.Client == this.ConnectionType && ConnectionStatus.Opened == Status)
                     {
 						SetStatus(ConnectionStatus.Closing);
+						if (null == server && null != socket) {
+							try { socket.Shutdown(SocketShutdown.Send); }
+							catch (SocketException) { }	// the peer has reset the connection already
+						}
 						Monitor.Exit(this);
 						skipWait = true;
 						if(null != server) {
                             HandleError("The downlink client is being forced to close.", null);
-						}
-						else if (null != socket) {
-							socket.Shutdown(SocketShutdown.Send);
 						}
 					}
 					else {
@@ -1063,8 +1086,16 @@ namespace MeldaRel.Networking {
 				link.Send(buffer, index, count, encrypted);
 		}
 	
-		/// <summary>Messages are written to the socket as they are sent, so there is nothing to flush.</summary>
-		internal override void Flush() { }
+		/// <summary>Waits, for a while at most, until the messages sent on this connection and its downlinks are written to their sockets.</summary>
+		internal override void Flush() {
+			lock (this)
+				while (0 < pendingSends && Monitor.Wait(this, FLUSH_TIMEOUT)) { }
+			List<Connection> downs;
+			lock (downlinks)
+				downs = new List<Connection>(downlinks);
+			foreach (TcpConnection link in downs)
+				link.Flush();
+		}
 
 		/// <summary>TCP has no best-effort channel: unreliable sends go the reliable way.</summary>
 		public override bool SupportsUnreliable { get { return false; } }
