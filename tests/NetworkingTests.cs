@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using MeldaRel.Networking;
@@ -60,6 +61,7 @@ namespace MeldaRel.Tests {
                 sd["/a/b/c.colour"] = "blue";
                 Assert.Equal("blue", sd["/a/b/c/d.colour"]);
                 Assert.Null(sd["/x/y/z.colour"]);
+                Assert.Equal(sd.Id, sd["/a/b/c/d.sender"]);
             }
         }
 
@@ -222,10 +224,31 @@ namespace MeldaRel.Tests {
             string name = "late-test-" + Guid.NewGuid().ToString("N");
             using (SharedDictionary server = Open("tcp://secret@localhost:" + name)) {
                 server["/kept"] = "value";
+                server["/kept.colour"] = "red";
                 server["/list#-0"] = 1;
-                using (SharedDictionary late = Open("tcp://secret@localhost:" + name)) {
+                string password;
+                int port = TcpConnection.ParseUrl("tcp://localhost:" + name, out password).Port;
+                for (int i = 0; i < 20; i++)    // clients that leave at once
+                    using (TcpClient gone = new TcpClient()) {
+                        gone.LingerState = new LingerOption(true, 0);
+                        gone.Connect(IPAddress.Loopback, port);
+                    }
+                using (TcpClient raw = new TcpClient()) {   // a version message too short to hold an id
+                    raw.Connect(IPAddress.Loopback, port);
+                    raw.ReceiveTimeout = 10000;
+                    raw.GetStream().Write(BitConverter.GetBytes(4 | (7 << 28)), 0, 4);
+                    raw.GetStream().Write(new byte[4], 0, 4);
+                    while (raw.GetStream().Read(new byte[4096], 0, 4096) > 0) { }
+                }
+                using (SharedDictionary late = new SharedDictionary()) {
+                    late["/kept.colour"] = "blue";
+                    Assert.Equal("blue", late["/kept.colour"]);
+                    late.Url = "tcp://secret@localhost:" + name;
+                    late.Open();
                     Assert.Equal("value", late["/kept"]);
+                    Assert.Equal("red", late["/kept.colour"]);
                     Assert.Equal(1, late["/list#0"]);
+                    Assert.Equal(server.Id, late["/list.sender"]);
                 }
                 using (SharedDictionary wrong = Open("tcp://guess@localhost:" + name)) {
                     Assert.False(wrong.Contains("/kept"));
@@ -360,7 +383,10 @@ namespace MeldaRel.Tests {
         public void DeliversBatchesAndHoldsThemWhileSuspended() {
             using (WorkQueue q = new WorkQueue()) {
                 List<object> got = new List<object>();
-                q.ItemQueued += (s, e) => { lock (got) got.AddRange(e.DequeuedObjects); };
+                q.ItemQueued += (s, e) => {
+                    lock (got) got.AddRange(e.DequeuedObjects);
+                    if (e.DequeuedObjects.Contains("boom")) throw new InvalidOperationException();
+                };
                 q.Suspend("outer");
                 q.Suspend("inner");
                 q.Enqueue("a");
@@ -377,7 +403,11 @@ namespace MeldaRel.Tests {
                 q.Enqueue("d");
                 q.Flush();
                 Assert.Equal("d", got.Last());
+                q.Enqueue("boom");
+                Assert.Throws<InvalidOperationException>(() => q.Flush());
                 q.Resume(null);
+                q.Enqueue("e");
+                Assert.True(Recorder.Until(() => { lock (got) return got.Contains("e"); }));
             }
         }
     }
@@ -429,6 +459,8 @@ namespace MeldaRel.Tests {
             Dictionary.Vector v = (Dictionary.Vector)f.Deserialize(data);
             Assert.Equal("two", v[1]);
             Assert.Null(f.Serialize(null));
+            Type proxy = new ProxyingBinder().BindToType(typeof(int).Assembly.FullName, "No.Such.Type");
+            Assert.True(typeof(ProxiedObject).IsAssignableFrom(proxy));
         }
 
         [Fact]

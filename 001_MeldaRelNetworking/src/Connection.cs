@@ -70,7 +70,7 @@ namespace MeldaRel.Networking {
         public static readonly IPAddress LocalHost = GetLocalHost();
 
         private static IPAddress GetLocalHost() {
-            try { return Dns.GetHostEntry(Dns.GetHostName()).AddressList[0]; }
+            try { return Array.Find(Dns.GetHostEntry(Dns.GetHostName()).AddressList, a => AddressFamily.InterNetwork == a.AddressFamily) ?? IPAddress.Loopback; }
             catch (Exception) { return IPAddress.Loopback; }
         }
 
@@ -222,7 +222,7 @@ namespace MeldaRel.Networking {
             byte[] outBuf = new byte[16];
             sockaddr_in.ToByteArray(sockaddr_in.FromUInt32(dummyAddr), inBuf, 0);
 	        try {
-	            Socket sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+	            using (Socket sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp)) {
 		        // Asks which local address would be used to reach the target. A host whose address
 		        // matches that answer is treated as local.
 		        sock.IOControl(IOControlCode.RoutingInterfaceQuery, inBuf, outBuf);	
@@ -230,6 +230,7 @@ namespace MeldaRel.Networking {
                 // form.
                 IPAddress outAddr = IPAddress.Parse(sockaddr_in.FromByteArray(outBuf, 0).ToString());
 		        return address.Equals(outAddr);
+	            }
 	        } catch (SocketException) {
                 // Ignore lookup failures
 	        }
@@ -241,10 +242,12 @@ namespace MeldaRel.Networking {
             byte[] bufBuffer = new byte[4096];
 
             try {
-                Socket sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                // The reply starts with a 32-bit address count followed by 8-byte entries. Each
-                // entry holds a 32-bit pointer to a sockaddr and its 32-bit length, which is how
-                // the offsets below are computed.
+                using (Socket sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp)) {
+                // The reply starts with a 32-bit address count followed by pointer-aligned entries.
+                // Each entry holds a pointer to a sockaddr inside the buffer and its 32-bit length,
+                // which is how the offsets below are computed; the buffer stays pinned meanwhile.
+                GCHandle pin = GCHandle.Alloc(bufBuffer, GCHandleType.Pinned);
+                try {
                 sock.IOControl(IOControlCode.AddressListQuery, null, bufBuffer);
 
                 int addrCount = BitConverter.ToInt32(bufBuffer, 0);
@@ -252,11 +255,15 @@ namespace MeldaRel.Networking {
 
                 sockaddr_in sockAddr = new sockaddr_in();
                 for (int i = 0; i < addrCount; i++) {
-                    // Entry i has its pointer at 4 + i*8 and its length at 8 + i*8. For i = 1 that
-                    // is bytes 12 and 16.
-                    Marshal.Copy(new IntPtr(BitConverter.ToInt32(bufBuffer, 4 + i * 8)), bytesSockAddr, 0, BitConverter.ToInt32(bufBuffer, 8 + i * 8));
+                    // Entry i has its pointer at p + i*2p and its length at 2p + i*2p, where p is
+                    // the pointer size. For i = 1 in a 32-bit process that is bytes 12 and 16.
+                    int entry = IntPtr.Size + i * 2 * IntPtr.Size;
+                    Marshal.Copy(Marshal.ReadIntPtr(pin.AddrOfPinnedObject(), entry), bytesSockAddr, 0, Marshal.ReadInt32(pin.AddrOfPinnedObject(), entry + IntPtr.Size));
                     sockAddr = sockaddr_in.FromByteArray(bytesSockAddr, 0);
                     if (address.Equals(IPAddress.Parse(sockAddr.ToString()))) { return true; }
+                }
+                }
+                finally { pin.Free(); }
                 }
             } catch (SocketException) {
                 // Ignore lookup failures

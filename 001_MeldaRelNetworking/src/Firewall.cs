@@ -32,9 +32,9 @@ namespace MeldaRel.Networking
 
             public bool MoveNext()
             {
-                // Scratch buffer for the one VARIANT that Next writes. The finally block frees it
-                // whether or not an item was fetched.
-                IntPtr pv = Marshal.AllocCoTaskMem(16);
+                // Scratch buffer for the one VARIANT that Next writes (16 bytes in a 32-bit process,
+                // 24 in a 64-bit one). The finally block frees it whether or not an item was fetched.
+                IntPtr pv = Marshal.AllocCoTaskMem(8 + 2 * IntPtr.Size);
 
                 try 
                 {
@@ -471,7 +471,10 @@ namespace MeldaRel.Networking
                 // every path, including the early return and the catch.
                 System.Threading.Monitor.Enter(this.syncroot); 
 
-                if (this.pm == null)
+                if (this.pm != null)
+                    return;     // an earlier Add installed the mapping already; keep it for Remove
+
+                if (this.enabled)   // not disabled again before this thread got the lock
                 {
                     this.nsm = new NetSharingManager() as INetSharingManager;
 

@@ -22,7 +22,7 @@ namespace MeldaRel.Networking
 			try
 			{
 				Assembly assembly = Assembly.Load(assemblyName);
-				type = assembly.GetType(typeName);
+				type = assembly.GetType(typeName, true);
 			}
 			catch (Exception)
 			{

@@ -59,7 +59,7 @@ namespace MeldaRel.Networking {
             else
             {
                 try { address = IPAddress.Parse(value); }
-                catch (FormatException) { address = Dns.GetHostEntry(value).AddressList[0]; }
+                catch (FormatException) { address = Array.Find(Dns.GetHostEntry(value).AddressList, a => AddressFamily.InterNetwork == a.AddressFamily); }
             }
 
 			int port = 0;
@@ -359,6 +359,7 @@ namespace MeldaRel.Networking {
 				}
 				catch (SocketException)
 				{
+					socket.Close();
 					// WindowsFirewall code above may add a handler, but there is no undoing this (in .NET 1.1, 
 					// which is the only version for compact framework).  So all we can do in a socket exception
 					// is fallback to client mode (used by windows 98/NT/2000 in non-admnistrator mode).
@@ -388,11 +389,16 @@ namespace MeldaRel.Networking {
 		}
         private void socket_Accept(IAsyncResult ar) {
 			try {
-				TcpConnection server = new TcpConnection(this, socket.EndAccept(ar));
+				Socket accepted = socket.EndAccept(ar);
+				try {	// a client that has already left is dropped, and the next one accepted
+				TcpConnection server = new TcpConnection(this, accepted);
 				lock (zombies) {
 					zombies.Add(server);
 				}
-				server.Start();
+				try { server.Start(); }
+				catch (Exception x) { server.HandleError("A network transmission error occured.", x); }
+				}
+				catch (SocketException) { accepted.Close(); }
 				socket.BeginAccept(acceptor, null);
 			}
 			catch(Exception) {
@@ -446,6 +452,7 @@ namespace MeldaRel.Networking {
 			insideReceive = true;
 			closeCalledInsideReceive = false;
 			bool loop = true;
+			try {
 			while(loop) {
 				loop = false;
 				if(0 == inlen) {
@@ -490,7 +497,12 @@ namespace MeldaRel.Networking {
 						case WireProtocolMessageType.Encrypted:
 							if(Status == ConnectionStatus.Opened) {
 								using (ICryptoTransform trx = desin.CreateDecryptor()) {
-									byte[] buf = trx.TransformFinalBlock(inbuf, 0, inbuf.Length);
+									byte[] buf;
+									try { buf = trx.TransformFinalBlock(inbuf, 0, inbuf.Length); }
+									catch (CryptographicException x) {
+										HandleError("A message could not be decrypted.", x);
+										return;
+									}
 									if(null != server)
 										server.OnReceived(new ConnectionReceivedEventArgs(remoteId, buf, 0, buf.Length, true));
 									else
@@ -641,6 +653,10 @@ namespace MeldaRel.Networking {
 								HandleError("Protocol violation.", new ProtocolViolationException("Already got version string."));
 								return;
 							}
+							if (PASSWORD_CHALLENGE_LENGTH > msglen) {
+								HandleError("Protocol violation.", new ProtocolViolationException("Version string too short."));
+								return;
+							}
 							byte[] guidb = new byte[PASSWORD_CHALLENGE_LENGTH];
 							Array.Copy(inbuf, 0, guidb, 0, PASSWORD_CHALLENGE_LENGTH);
 							remoteId = new Guid(guidb);
@@ -691,7 +707,10 @@ namespace MeldaRel.Networking {
 					}
 				}
 			}
-			insideReceive = false;
+			}
+			finally {
+				insideReceive = false;	// also when a protocol violation returns early
+			}
 			if (receiveMore || closeCalledInsideReceive)
 				try {
 					socket.BeginReceive(inbuf, inofs, inlen, SocketFlags.None, receiver, null);
@@ -934,7 +953,7 @@ namespace MeldaRel.Networking {
 							wait = false;
 							retryCount = ea.RetryCount;
 							retryInterval = ea.RetryTimeout;
-							retryTimer = new Timer(new TimerCallback(retryTimer_Elapsed), null, 0, retryInterval);
+							retryTimer = new Timer(new TimerCallback(retryTimer_Elapsed), null, 0, 0);
 						}
 						else
 							openedClosed.Set();

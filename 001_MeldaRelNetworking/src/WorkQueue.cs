@@ -291,7 +291,8 @@ namespace MeldaRel.Networking
 					// The handler runs without the lock, so Enqueue on other threads isn't blocked
 					// during a long handler.
 					Monitor.Exit( syncroot );
-					OnItemQueued( e );
+					try { OnItemQueued( e ); }
+					catch { lock( syncroot ) raisingEvents = 0; throw; }	// a throwing handler doesn't stop later deliveries
 					Monitor.Enter( syncroot );
 				} // if( count > 0 )
 
@@ -376,7 +377,8 @@ namespace MeldaRel.Networking
 					Clear();
 
 					Monitor.Exit( syncroot );
-					OnItemQueued( e );
+					try { OnItemQueued( e ); }
+					catch { lock( syncroot ) raisingEvents = 0; throw; }	// a throwing handler doesn't stop later deliveries
 					Monitor.Enter( syncroot );
 
 					// OnItemQueued itself calls Suspend and Resume in pairs, so a nonzero value
@@ -406,9 +408,8 @@ namespace MeldaRel.Networking
 				if( !disposed )
 				{
 					disposed = true;
-					// Unregister is given waitHandle, which is signalled once the registration is
-					// removed; the handle is closed on the next line.
-					registeredWaitHandle.Unregister( waitHandle );
+					// Unregister signals nothing, since the handle is closed on the next line.
+					registeredWaitHandle.Unregister( null );
 					waitHandle.Close();
 					head = null;
 					tail = null;
@@ -897,7 +898,7 @@ namespace MeldaRel.Networking
 					tempLimit += maxLength;
 					System.Diagnostics.Debug.Assert( false, string.Format( "Queue {0} has reached is maximum length ({1} items are queued).", name, newCount ) );
 				}
-				else
+				else if ( newCount <= tempLimit - maxLength )	// the queue shrank: lower the threshold again
 					tempLimit = maxLength * ( ( newCount / maxLength ) + 1 );
 			}
 		}
@@ -1040,26 +1041,30 @@ namespace MeldaRel.Networking
 				// (due to the fact that this method is invoked with its 
 				// synchronisation object).
 				Suspend( "OnItemQueued" );
+				WorkQueueEventHandler handler = ItemQueued;	// the last subscriber may leave meanwhile
 				
-				if( syncinvoke != null && syncinvoke.InvokeRequired )
+				try
 				{
-					try
+					if( handler != null && syncinvoke != null && syncinvoke.InvokeRequired )
 					{
-						// Invoke blocks until the UI thread has run the handlers; if the target
-						// was disposed, delivery stops for good.
-						syncinvoke.Invoke( ItemQueued, new object[] { this, e } );
+						try
+						{
+							// Invoke blocks until the UI thread has run the handlers; if the target
+							// was disposed, delivery stops for good.
+							syncinvoke.Invoke( handler, new object[] { this, e } );
+						}
+						catch( ObjectDisposedException )
+						{
+							disposed = true;
+						}
 					}
-					catch( ObjectDisposedException )
-					{
-						disposed = true;
-					}
+					else if( handler != null )
+						handler( this, e );
 				}
-				else
-					ItemQueued( this, e );
-				
-				// Not in a finally block, so if a handler throws, this Resume is skipped and the
-				// queue stays suspended.
-				Resume( "OnItemQueued" );
+				finally
+				{
+					Resume( "OnItemQueued" );
+				}
 			}
 		}
 		#endregion

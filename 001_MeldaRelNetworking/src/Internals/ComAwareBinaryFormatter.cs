@@ -107,7 +107,7 @@ namespace MeldaRel.Networking.Internals
 			void UCOMIStream.CopyTo(UCOMIStream pstm, long cb, IntPtr pcbRead, IntPtr pcbWritten) {
 				byte [] b = new byte[512];
 				int i = 0;
-				int small = (int)(ms.Length - ms.Position);
+				int small = (int)Math.Min(cb, ms.Length - ms.Position);
 
 				while (small > 0) {
 					int n = Math.Min(small, b.Length);
@@ -117,10 +117,10 @@ namespace MeldaRel.Networking.Internals
 					small -= b.Length;
 				}
 				if (IntPtr.Zero != pcbRead) {
-					Marshal.WriteInt32(pcbRead, i);
+					Marshal.WriteInt64(pcbRead, i);
 				}
 				if (IntPtr.Zero != pcbWritten) {
-					Marshal.WriteInt32(pcbWritten, i);
+					Marshal.WriteInt64(pcbWritten, i);
 				}
 
 			}
@@ -160,7 +160,7 @@ namespace MeldaRel.Networking.Internals
 				pstatstg.grfMode		= (ms.CanWrite ? 2 : 0);  // "2" is STGM_READWRITE -- see the MSDN documentation...
 				pstatstg.grfStateBits	= 0;
 				pstatstg.mtime			= pstatstg.atime;
-				if ((1 & grfStatFlag) == 1) { // "1" is STATFLAG_NONAME -- see the MSDN documentation...
+				if ((1 & grfStatFlag) == 0) { // "1" is STATFLAG_NONAME, set when no name is wanted -- see the MSDN documentation...
 					pstatstg.pwcsName		= "Stream #0";
 				} else {
 					pstatstg.pwcsName		= null;
@@ -171,7 +171,9 @@ namespace MeldaRel.Networking.Internals
 
 			public object Clone() {
 				UCOMIStreamOnByteArray s = new UCOMIStreamOnByteArray();
-				s.ms = new MemoryStream(ms.ToArray());
+				if (ms.CanWrite) ms.WriteTo(s.ms);
+				else s.ms = new MemoryStream(ms.ToArray(), false);
+				s.ms.Position = ms.Position;	// a clone starts at the same seek pointer, in the same mode
 				return s;
 			}
 
@@ -352,7 +354,7 @@ namespace MeldaRel.Networking.Internals
 		/// <param name="b"></param>
 		/// <returns></returns>
 		public object Deserialize(byte[] b) {
-			return Deserialize(b, 0, b.Length);
+			return null == b ? null : Deserialize(b, 0, b.Length);
 		}
 
 		/// <summary>
@@ -390,8 +392,8 @@ namespace MeldaRel.Networking.Internals
 				int rc = CoCreateInstance(ref classID, IntPtr.Zero, 1, ref clsidIPersistStream, ref ppv);
 				if (rc < 0) Marshal.ThrowExceptionForHR(rc);
 				ps = Marshal.GetTypedObjectForIUnknown(ppv, typeof(UCOMIPersistStream)) as UCOMIPersistStream;
-				ps.Load(stm);
-				Marshal.Release(ppv);
+				try { ps.Load(stm); }
+				finally { Marshal.Release(ppv); }
 
 				try {
 					Type t = Type.GetType(assemblyQualifiedName, true);
@@ -402,7 +404,6 @@ namespace MeldaRel.Networking.Internals
 					return ps;
 				}
 			} else {
-				BinaryFormatter fmt = new BinaryFormatter();
 				return fmt.Deserialize(stm);
 			}
 		}
@@ -433,7 +434,6 @@ namespace MeldaRel.Networking.Internals
 				ps.Save(stm, false);
 			} else {
 				stm.WriteByte((byte) 0);
-				BinaryFormatter fmt = new BinaryFormatter();
 				fmt.Serialize(stm, o);
 			}
 

@@ -316,12 +316,12 @@ namespace MeldaRel.Networking.Internals {
                     return
                         op == wc.op &&
                         0 == String.Compare(lhs, wc.lhs, true) &&
-                        0 == String.Compare(rhs, wc.rhs, 0 != (op & (int)ComparisonStyle.Exact));
+                        0 == String.Compare(rhs, wc.rhs, 0 == (op & (int)ComparisonStyle.Exact));
                 }
 
                 public override int GetHashCode()
                 {
-                    return op + lhs.GetHashCode() - rhs.GetHashCode();
+                    return op + lhs.ToLower().GetHashCode() - rhs.ToLower().GetHashCode();
                 }
 
                 public static bool operator !=(WhereClause a, WhereClause b)
@@ -1004,7 +1004,7 @@ namespace MeldaRel.Networking.Internals {
                         index = items.Count - index;
 
                     index = Math.Min(items.Count - 1, Math.Max(0, index));
-                    if (index < items.Count)
+                    if (0 <= index)
                     {
                         lastVal = items[index];
                         items.RemoveAt(index);
@@ -1245,7 +1245,7 @@ namespace MeldaRel.Networking.Internals {
 
             private class ReadOnlyListDictionary : IDictionary
             {
-                private ListDictionary data;
+                internal readonly ListDictionary data;
                 private Entry owner;
 
                 public ReadOnlyListDictionary(ListDictionary data, Entry owner)
@@ -1363,6 +1363,7 @@ namespace MeldaRel.Networking.Internals {
             object ISerializedObjectAware.GetNetworkSafeContents(ComAwareBinaryFormatter fmt)
             {
                 Entry rc = new Entry(this.path);
+                rc.sender = this.sender;
                 if (null != this.value)
                     rc.value = new SerializedObject(fmt, this.value);
                 if (null != this.attributes)
@@ -1451,8 +1452,8 @@ namespace MeldaRel.Networking.Internals {
             {
                 get
                 {
-                    if (null == this.ro_attributes && null != this.attributes)
-                        this.ro_attributes = new ReadOnlyListDictionary(this.attributes, this);
+                    if (null == this.ro_attributes || this.ro_attributes.data != this.attributes)
+                        this.ro_attributes = new ReadOnlyListDictionary(this.attributes ?? new ListDictionary(), this);
                     return this.ro_attributes;
                 }
             }
@@ -2110,10 +2111,12 @@ namespace MeldaRel.Networking.Internals {
                     foreach (Entry x in matches)
                     {
                         v = x.Value as Vector;
+                        if (null == v)
+                            continue;
                         ix = ((IVector)v).RemoveEntry(p.Index, p.IndexedFromEnd, out removed, out oldval);
                         if (removed)
                         {
-                            ((IEntry)x).SetAttribute(AttributeNames.Sender, sender);
+                            ((IEntry)x).Sender = sender;
                             QueueNotification(new SubscriptionEventArgs(x, ix, null, SubscriptionNotification.Remove, true, oldval, sender));
                         }
                     }
