@@ -63,10 +63,12 @@ namespace MeldaRel.Tests {
                     Assert.Equal(45f, board.get_MotorPosition(2));
                     Assert.Equal(45f, servo.Motors[2].Position);
                     Assert.Equal(new[] { "motor 2=45", "position 2=45" }, seen);
+                    servo.Motors[3].Position = 200;
 
                     skin.Servo = servo;
                     TrackBar[] sliders = All<TrackBar>(skin).ToArray();
                     Assert.Equal(4, sliders.Length);
+                    Assert.Equal(180, sliders[3].Value);
                     sliders[1].Value = 30;
                     skin.GetType().GetMethod("motorTrackBar_Scroll", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(skin, new object[] { sliders[1], EventArgs.Empty });
                     Assert.Equal(30f, board.get_MotorPosition(1));
@@ -79,6 +81,10 @@ namespace MeldaRel.Tests {
         [Fact]
         public void TextLCDSplitsTextOverRowsAndItsSkinTypesOnIt() {
             TextLCDBoard board = new TextLCDBoard(31);
+            using (TextLCD unplugged = new TextLCD()) {
+                unplugged.Display = "no panel yet";
+                Assert.Equal("no panel yet", unplugged.Display);
+            }
             Driver.Plug(board);
             try {
                 using (TextLCD lcd = new TextLCD())
@@ -98,6 +104,13 @@ namespace MeldaRel.Tests {
                     Assert.Equal("typed", board.Rows[0]);
                     All<CheckBox>(skin).Single().Checked = false;
                     Assert.False(board.Backlight);
+                    GroupBox box = All<GroupBox>(skin).Single();
+                    Driver.Unplug(board);
+                    Assert.False(box.Enabled);
+                    Driver.Plug(board);
+                    Assert.True(box.Enabled);
+                    skin.TextLCD = null;
+                    Assert.False(box.Enabled);
                 }
             } finally { Driver.Unplug(board); }
         }
@@ -123,6 +136,8 @@ namespace MeldaRel.Tests {
                     Assert.True(sensor.UseImperial);
                     Assert.Equal("lbs", Field<Label>(skin, "unitLabel").Text);
                     Assert.Equal(5.51, Math.Round(sensor.Weight, 2));
+                    skin.WeightSensor = null;
+                    Assert.False(All<GroupBox>(skin).Single().Enabled);
                 }
             } finally { Driver.Unplug(board); }
         }
@@ -232,6 +247,25 @@ namespace MeldaRel.Tests {
                         Assert.True(Recorder.Until(() => board.get_MotorPosition(0) == 120f));
                         Assert.True(Recorder.Until(() => watcher.Contains("/sharedphidgets/phidgetservo/81/motor/current/0")
                             && 120f.Equals(watcher["/sharedphidgets/phidgetservo/81/motor/current/0"])));
+
+                        // a command that arrives while the board is unplugged is not applied, and later ones are
+                        Recorder seen = new Recorder();
+                        using (Subscription sub = new Subscription()) {
+                            sub.Notified += seen.Handler;
+                            sub.Pattern = "/sharedphidgets/phidgetservo/81/motor/command/*";
+                            sub.Dictionary = Field<SharedDictionary>(servo, "sharedDictionary");
+                            Driver.Unplug(board);
+                            remote.setPosition(0, 90f);
+                            Assert.True(seen.WaitFor(e => 90f.Equals(e.Value)));
+                        }
+                        Driver.Plug(board);
+                        remote.setPosition(0, 60f);
+                        Assert.True(Recorder.Until(() => board.get_MotorPosition(0) == 60f));
+
+                        bool closed = false;
+                        Field<SharedDictionary>(remote, "sharedDictionary").Disposed += (s, e) => closed = true;
+                        remote.Dispose();
+                        Assert.True(closed);
                     }
                 }
             } finally { Driver.Unplug(board); }

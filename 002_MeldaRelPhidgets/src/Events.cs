@@ -48,6 +48,10 @@ namespace MeldaRel.Phidgets {
 				{
 					components.Dispose();
 				}
+				if (subscription != null)
+					subscription.Dispose();
+				if (sharedDictionary != null)
+					sharedDictionary.Dispose();
 			}
 			base.Dispose( disposing );
 		}
@@ -78,7 +82,7 @@ namespace MeldaRel.Phidgets {
 						sharedDictionaryURL = value;
 					
 					// Each change to the URL or the serial opens a new dictionary and
-					// subscription; the previous ones are not closed.
+					// subscription, in place of the previous ones.
 					initConnection();
 				}
 			}
@@ -97,6 +101,10 @@ namespace MeldaRel.Phidgets {
 		private void initConnection() {
 			// Both values must be non-empty; while either is empty, sharedDictionary stays null.
 			if (remotePhidgetSerial != "" && sharedDictionaryURL != "") {
+				if (subscription != null)
+					subscription.Dispose();
+				if (sharedDictionary != null)
+					sharedDictionary.Dispose();
 				sharedDictionary = new SharedDictionary();
 
 				sharedDictionary.Url = sharedDictionaryURL;

@@ -189,7 +189,7 @@ namespace MeldaRel.Phidgets
 
 
         /// <summary>
-        /// Only motor 0 commands are handled. The cast throws if the value is not a float.
+        /// Only motor 0 commands are handled, and only while the board is attached. The cast throws if the value is not a float.
         /// Comparing with motorPosition keeps a command equal to the current position from being
         /// applied again.
         /// </summary>
@@ -198,15 +198,16 @@ namespace MeldaRel.Phidgets
             debugMessage("EventPath  : " + e.Path);
             debugMessage("PathCompare: " + sPath + "/motor/command/0");
             float readValue = (float)e.Value;
+            ServoMotorCollection motors = this.motors; // null while the board is unplugged
 
             // only set newValue if the string is correctly formatted
-            if (e.Path == sPath + "/motor/command/0" &&
+            if (e.Path == sPath + "/motor/command/0" && null != motors &&
                 motorPosition[0] != readValue)
             {
                 debugMessage("Position : " + readValue);
                 // Setting Position raises PositionChange, which then republishes the current
                 // value.
-                this.motors[0].Position = readValue;
+                motors[0].Position = readValue;
             }
         }
 

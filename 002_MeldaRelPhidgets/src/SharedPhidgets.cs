@@ -145,6 +145,7 @@ namespace MeldaRel.Phidgets
         /// it is detected that no connection has yet been made to the 
         /// shared dictionary. This method creates the connection.
         /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public static void initSharedDictionary()
         {
             if (!isConnected && phidgetsSharedDictionaryURL != "")

@@ -77,7 +77,7 @@ namespace MeldaRel.Phidgets
 			set
 			{
 				display = value;
-				if(display!=null)
+				if(display!=null && PhidgetDevice!=null)	// kept, but not shown, while no device is attached
 				{
 					//trim the display string if it's too long
 					if(display.Length > (NumRows * NumColumns))

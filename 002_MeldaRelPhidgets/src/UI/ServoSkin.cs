@@ -163,7 +163,11 @@ namespace MeldaRel.Phidgets.UI
         {
             motorsPanel.SuspendLayout();
 
+            Control[] old = new Control[motorsPanel.Controls.Count];
+            motorsPanel.Controls.CopyTo(old, 0);
             motorsPanel.Controls.Clear();
+            foreach (Control c in old)
+                c.Dispose();
             motorTrackBars = null;
             motorLabels = null;
             motorsGroupBox.Enabled = true;
@@ -181,8 +185,8 @@ namespace MeldaRel.Phidgets.UI
                 currTB.Minimum = 0;
                 currTB.Maximum = 180;
                 currTB.TickFrequency = 10;
-                // A position outside 0 to 180 makes the TrackBar throw here.
-                currTB.Value = (int) servo.Motors[i].Position;
+                // A position outside 0 to 180 shows at the nearer end of the slider.
+                currTB.Value = Math.Max(currTB.Minimum, Math.Min(currTB.Maximum, (int) servo.Motors[i].Position));
                 currTB.Scroll += motorTrackBar_ScrollHandler;
                 // Rows are stacked by the default TrackBar height, so row i starts at i times that
                 // height.

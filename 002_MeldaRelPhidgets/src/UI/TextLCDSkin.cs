@@ -139,6 +139,7 @@ namespace MeldaRel.Phidgets.UI
 
 				//set privates
 				textlcd = value;
+				textlcd_Detach(this, EventArgs.Empty);	// until the new one is seen attached
 
 				//add the delegate to the even - if phidget is not null
 				if(textlcd != null)
@@ -164,12 +165,10 @@ namespace MeldaRel.Phidgets.UI
 			textlcdGroupBox.Enabled = true;
 		}
 
-		/// <summary>
-		/// Only the caption changes here; the group box stays enabled after detach.
-		/// </summary>
 		private void textlcd_Detach(object sender, System.EventArgs e)
 		{
 			textlcdGroupBox.Text = "TextLCD - Not Attached";
+			textlcdGroupBox.Enabled = false;
 		}
 
 		private void textlcdGroupBox_Enter(object sender, System.EventArgs e)

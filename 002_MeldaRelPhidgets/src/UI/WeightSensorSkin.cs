@@ -195,6 +195,7 @@ private WeightSensor weightSensor = null;
 
 				//set privates
 				weightSensor = value;
+				OnDetach(this, EventArgs.Empty);	// until the new one is seen attached
 
 				//add the delegate to the event - if phidget is not null
 				if(weightSensor!=null) {
