@@ -182,7 +182,7 @@ namespace MeldaRel.Networking {
 		private bool gotasymkey;
 		private bool gotsymkey;
 		private bool gotversionstring;
-		private bool gotpasword;
+		private bool gotpassword;
 		private bool gotchallenge;
 		private byte[] challenge;
 
@@ -264,7 +264,7 @@ namespace MeldaRel.Networking {
 			gotsymkey = false;
 			gotasymkey = false;
 			gotversionstring = false;
-			gotpasword = false;
+			gotpassword = false;
 			gotchallenge = false;
 			challenge = new byte[PASSWORD_CHALLENGE_LENGTH];
 			using (RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider())
@@ -515,7 +515,7 @@ namespace MeldaRel.Networking {
 							}
 							break;
 						case WireProtocolMessageType.SymIvXchg:
-							if(false == gotpasword) {
+							if(false == gotpassword) {
 								HandleError("Protocol violation.", new ProtocolViolationException(
 									"Symmetric key exchange attempted before asymmetric key exchange complete."));
 								return;
@@ -523,7 +523,7 @@ namespace MeldaRel.Networking {
 							desout.IV = rsain.Decrypt(inbuf, false);
 							break;
 						case WireProtocolMessageType.SymKeyXchg: {
-							if(false == gotpasword) {
+							if(false == gotpassword) {
 								HandleError("Protocol violation.", new ProtocolViolationException(
 									"Symmetric key exchange attempted before asymmetric key exchange complete."));
 								return;
@@ -591,7 +591,7 @@ namespace MeldaRel.Networking {
 									"Password response given before asymmetric key exchange complete."));
 								return;
 							}
-							if(gotpasword) {
+							if(gotpassword) {
 								HandleError("Protocol violation.", new ProtocolViolationException(
 									"Password response already received."));
 								return;
@@ -602,18 +602,17 @@ namespace MeldaRel.Networking {
 								return;
 							}
 
-							int hash2 = HashString(password);
+							int expected = HashString(password);
 							byte[] buf2 = new byte[PASSWORD_CHALLENGE_LENGTH];
-							GetRandomBytes(hash2, buf2);
+							GetRandomBytes(expected, buf2);
 							for (int i = 0; i < PASSWORD_CHALLENGE_LENGTH; i++)
-								hash2 += (buf2[i] ^ challenge[i]) << (8 * (i & 3)); // mix the password
+								expected += (buf2[i] ^ challenge[i]) << (8 * (i & 3)); // mix the password
 
-							int num = System.BitConverter.ToInt32(inbuf, 0);
-							if(num != hash2) {
+							if(BitConverter.ToInt32(inbuf, 0) != expected) {
 								HandleError("Invalid password.", new SecurityException("Invalid password."));
 								return;
 							}
-							this.gotpasword = true;
+							this.gotpassword = true;
 
 							buf2 = rsaout.Encrypt(desin.IV, false);
 							this.Send(buf2, 0, buf2.Length, WireProtocolMessageType.SymIvXchg);
@@ -637,7 +636,7 @@ namespace MeldaRel.Networking {
 							this.Send(challenge, 0, challenge.Length, WireProtocolMessageType.PasswordChallenge);
 							break; }
 						case WireProtocolMessageType.SymKeyXchgAck: {
-							if(false == gotpasword) {
+							if(false == gotpassword) {
 								HandleError("Protocol violation.", new ProtocolViolationException(
 									"Symmetric key exchange acknowledged before asymmetric key exchange complete."));
 								return;
@@ -828,20 +827,20 @@ namespace MeldaRel.Networking {
 					OnDisconnected(new SubconnectionEventArgs(g));
 
 				// blow away zombies
-				IList<Connection> alf;
+				IList<Connection> connections;
 				lock (zombies) {
-					alf = new List<Connection>(zombies);
+					connections = new List<Connection>(zombies);
 					zombies.Clear();
 				}
-				foreach (TcpConnection alech in alf)
-					alech.Close(false);
+				foreach (TcpConnection zombie in connections)
+					zombie.Close(false);
 					
 				// and downlinks
 				lock (downlinks) {
-					alf = new List<Connection>(downlinks);
+					connections = new List<Connection>(downlinks);
 					downlinks.Clear();
 				}
-				foreach (TcpConnection link in alf)
+				foreach (TcpConnection link in connections)
 					link.Close(false);
 				
 				// and the usual fare
@@ -920,20 +919,20 @@ namespace MeldaRel.Networking {
 						}
 
 						// blow away zombies
-						List<Connection> alf;
+						List<Connection> connections;
 						lock (zombies) {
-							alf = new List<Connection>(zombies);
+							connections = new List<Connection>(zombies);
 							zombies.Clear();
 						}
-						foreach (TcpConnection alech in alf)
-							alech.Close(false);
+						foreach (TcpConnection zombie in connections)
+							zombie.Close(false);
 				
 						// and downlinks
 						lock (downlinks) {
-							alf = new List<Connection>(downlinks);
+							connections = new List<Connection>(downlinks);
 							downlinks.Clear();
 						}
-						foreach (TcpConnection link in alf)
+						foreach (TcpConnection link in connections)
 							link.Close(wait);
 							
 						// and the usual fare
@@ -1081,11 +1080,11 @@ namespace MeldaRel.Networking {
 			if(null == buffer)
 				throw new ArgumentNullException("buffer");
 			if(index < 0)
-				throw new ArgumentOutOfRangeException("index", (object)index, "index was less than zero.");
+				throw new ArgumentOutOfRangeException("index", index, "index was less than zero.");
 			if(count < 0)
-				throw new ArgumentOutOfRangeException("count", (object)count, "count was less than zero.");
+				throw new ArgumentOutOfRangeException("count", count, "count was less than zero.");
 			if(index + count > buffer.Length)
-				throw new ArgumentOutOfRangeException("index + count", (object)(index + count), "index + count must be less than or equal to the length of the buffer.");
+				throw new ArgumentOutOfRangeException("index + count", index + count, "index + count must be less than or equal to the length of the buffer.");
 			List<Connection> downs = new List<Connection>();
 			lock(this) {
 				if (ConnectionType.Client == ConnectionType) {
