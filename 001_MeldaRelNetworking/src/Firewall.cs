@@ -511,8 +511,8 @@ namespace MeldaRel.Networking
                                         this.pm = config.AddPortMapping(
                                             this.description,
                                             (byte)(this.protocol == ProtocolType.Tcp ? NAT_PROTOCOL_TYPE.NAT_PROTOCOL_TCP : NAT_PROTOCOL_TYPE.NAT_PROTOCOL_UDP),
-                                            (ushort)((ushort)this.port & (ushort)0xFFFF),
-                                            (ushort)((ushort)this.port & (ushort)0xFFFF),
+                                            (ushort)this.port,
+                                            (ushort)this.port,
                                             0,
                                             "127.0.0.1",
                                             ICS_TARGETTYPE.ICSTT_IPADDRESS);

@@ -16,7 +16,7 @@ namespace MeldaRel.Networking
 		/// </summary>
 		public static readonly GuidCollection	Empty = new GuidCollection(0).ReadOnly();
 
-			// Growth factor or 3/2, same as System.Collection.ArrayList
+		// Growth factor of 3/2, same as System.Collections.ArrayList
 		const double						GROWTH_FACTOR = 1.5;
 		/// <summary>
 		/// Smallest amount the array grows by, so that small arrays don't grow one slot at a time:
@@ -352,7 +352,7 @@ namespace MeldaRel.Networking
 			{	// Make more room. 
 				// The new size is the larger of length+4 and length*1.5; with capacity 0 (from the
 				// capacity constructor) this gives 4, where 1.5 alone would stay at 0.
-				Guid[]	temp = new Guid[ Math.Max( (int)(items.Length + MIN_GROWTH_STEP), (int)(items.Length * GROWTH_FACTOR) ) ];
+				Guid[]	temp = new Guid[ Math.Max( items.Length + MIN_GROWTH_STEP, (int)(items.Length * GROWTH_FACTOR) ) ];
 				items.CopyTo( temp, 0 );
 				items = temp;
 			}
@@ -435,7 +435,7 @@ namespace MeldaRel.Networking
 			// the shifted suffix, so nothing is copied twice.
 			if( count == items.Length )
 			{	// Make more room. 
-				Guid []temp = new Guid[Math.Max( (int)(items.Length + MIN_GROWTH_STEP), (int)(items.Length * GROWTH_FACTOR) )];
+				Guid []temp = new Guid[Math.Max( items.Length + MIN_GROWTH_STEP, (int)(items.Length * GROWTH_FACTOR) )];
 				if( index > 0 )
 					Array.Copy( items, 0, temp, 0, index );
 
@@ -572,7 +572,7 @@ namespace MeldaRel.Networking
 			{	// Make more room. 
 				// Grows to at least the needed size; the 1.5 factor applies only when it gives
 				// more.
-				Guid []temp = new Guid[Math.Max( (int)(count + range.Count), (int)(items.Length * GROWTH_FACTOR) )];
+				Guid []temp = new Guid[Math.Max( count + range.Count, (int)(items.Length * GROWTH_FACTOR) )];
 				Array.Copy( items, 0, temp, 0, count );
 				range.CopyTo( temp, count );
 				items = temp;

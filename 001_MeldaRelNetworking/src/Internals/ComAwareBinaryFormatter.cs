@@ -397,8 +397,7 @@ namespace MeldaRel.Networking.Internals
 
 				try {
 					Type t = Type.GetType(assemblyQualifiedName, true);
-					object o = Marshal.CreateWrapperOfType(ps, t);
-					return o;
+					return Marshal.CreateWrapperOfType(ps, t);
 				} catch (Exception e) {
 					System.Console.WriteLine(e.ToString());
 					return ps;
@@ -421,7 +420,7 @@ namespace MeldaRel.Networking.Internals
 			Debug.Assert(stm.CanSeek);
 
 			if (Marshal.IsComObject(o)) {
-				stm.WriteByte((byte) 1);
+				stm.WriteByte(1);
 				UCOMIPersistStream ps = o as UCOMIPersistStream;
 				if (null == ps) throw new NotImplementedException("The specified object does not implement the IPersistStream COM interface, needed to serialize the object for network transport.");
 				Guid classID;
@@ -433,7 +432,7 @@ namespace MeldaRel.Networking.Internals
 				stm.Write(comIndicator, 0, comIndicator.Length);
 				ps.Save(stm, false);
 			} else {
-				stm.WriteByte((byte) 0);
+				stm.WriteByte(0);
 				fmt.Serialize(stm, o);
 			}
 

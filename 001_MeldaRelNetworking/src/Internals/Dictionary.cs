@@ -421,22 +421,22 @@ namespace MeldaRel.Networking.Internals {
                             rc = (null != o && Object.ReferenceEquals(o.GetType(), type));
                             break;
                         case ComparisonStyle.IsStringLiteral:
-                            rc = (0 == String.Compare(s, rhs, 0 == (op & (int)ComparisonStyle.Exact)) ? true : false);
+                            rc = (0 == String.Compare(s, rhs, 0 == (op & (int)ComparisonStyle.Exact)));
                             break;
                         case ComparisonStyle.IsLike:
                             rc = rx.IsMatch(s);
                             break;
                         case ComparisonStyle.StartsWith:
-                            rc = (0 == String.Compare(s, 0, rhs, 0, rhs.Length, 0 == (op & (int)ComparisonStyle.Exact)) ? true : false);
+                            rc = (0 == String.Compare(s, 0, rhs, 0, rhs.Length, 0 == (op & (int)ComparisonStyle.Exact)));
                             break;
                         case ComparisonStyle.EndsWith:
-                            rc = (s.Length >= rhs.Length && 0 == String.Compare(s, s.Length - rhs.Length, rhs, 0, rhs.Length, 0 == (op & (int)ComparisonStyle.Exact)) ? true : false);
+                            rc = (s.Length >= rhs.Length && 0 == String.Compare(s, s.Length - rhs.Length, rhs, 0, rhs.Length, 0 == (op & (int)ComparisonStyle.Exact)));
                             break;
                         case ComparisonStyle.ContainsSubstring:
                             if (0 != (op & (int)ComparisonStyle.Exact))
-                                rc = (-1 == s.IndexOf(rhs) ? false : true);
+                                rc = (-1 != s.IndexOf(rhs));
                             else
-                                rc = (-1 == s.ToLower().IndexOf(rhs.ToLower()) ? false : true);
+                                rc = (-1 != s.ToLower().IndexOf(rhs.ToLower()));
                             break;
                         default:
                             rc = true;
@@ -1082,7 +1082,7 @@ namespace MeldaRel.Networking.Internals {
                         sb.Append(' ');
                     }
 
-                    object o = (object)items[i];
+                    object o = items[i];
                     if (null == o)
                         sb.Append("null");
                     else
