@@ -21,7 +21,7 @@ namespace MeldaRel.Networking
 		public readonly object[] DequeuedObjects;
 		#endregion
 		
-		#region Construcion and Finalization
+		#region Construction and Finalization
 		//--------------------------------------------------
 		/// <summary>
 		/// Initializes an instance of type 
@@ -195,7 +195,7 @@ namespace MeldaRel.Networking
 		private	bool					disposed = false;
 		#endregion
 
-		#region Construcion and Finalization
+		#region Construction and Finalization
 		//--------------------------------------------------
 		/// <summary>
 		/// Initializes an instance of type 
@@ -220,8 +220,6 @@ namespace MeldaRel.Networking
 			tempLimit = 0;
 			maxSuspendDuration = 0;
 
-			// Passing false for executeOnlyOnce keeps the registration live, so every Set gives
-			// another callback rather than just the first.
 			keys = new Hashtable( 12 );
 
 			disposed = false;
@@ -229,6 +227,8 @@ namespace MeldaRel.Networking
 			// Note:  Infinite timer interval will allow waitHandle.Set() to request
 			// ThreadPool thread for callback.  Any other interval ignores calls to
 			// Set and schedules new callbacks at designated intervals.
+			// Passing false for executeOnlyOnce keeps the registration live, so every Set gives
+			// another callback rather than just the first.
 			registeredWaitHandle = ThreadPool.RegisterWaitForSingleObject( waitHandle, callback, null, -1, false );
 		}
 
