@@ -26,7 +26,7 @@ namespace MeldaRel.Phidgets.UI
         private System.Windows.Forms.ToolTip toolTip1;
         private System.Windows.Forms.Panel sensorLabelsPanel;
         private System.Windows.Forms.Label lbl_SensorValue;
-        private System.Windows.Forms.Label label4;
+        private System.Windows.Forms.Label lbl_Normalize;
         private System.Windows.Forms.Label lbl_Sensitivity;
         private System.Windows.Forms.Label lbl_Min;
         private System.Windows.Forms.Label lbl_Max;
@@ -93,7 +93,7 @@ namespace MeldaRel.Phidgets.UI
             this.sensorsGroupBox = new System.Windows.Forms.GroupBox();
             this.sensorsPanel = new System.Windows.Forms.Panel();
             this.sensorLabelsPanel = new System.Windows.Forms.Panel();
-            this.label4 = new System.Windows.Forms.Label();
+            this.lbl_Normalize = new System.Windows.Forms.Label();
             this.lbl_Max = new System.Windows.Forms.Label();
             this.lbl_Min = new System.Windows.Forms.Label();
             this.lbl_Sensitivity = new System.Windows.Forms.Label();
@@ -190,7 +190,7 @@ namespace MeldaRel.Phidgets.UI
             // 
             // sensorLabelsPanel
             // 
-            this.sensorLabelsPanel.Controls.Add(this.label4);
+            this.sensorLabelsPanel.Controls.Add(this.lbl_Normalize);
             this.sensorLabelsPanel.Controls.Add(this.lbl_Max);
             this.sensorLabelsPanel.Controls.Add(this.lbl_Min);
             this.sensorLabelsPanel.Controls.Add(this.lbl_Sensitivity);
@@ -201,15 +201,15 @@ namespace MeldaRel.Phidgets.UI
             this.sensorLabelsPanel.Size = new System.Drawing.Size(466, 32);
             this.sensorLabelsPanel.TabIndex = 1;
             // 
-            // label4
+            // lbl_Normalize
             // 
-            this.label4.Anchor = ((System.Windows.Forms.AnchorStyles) (System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right));
-            this.label4.Location = new System.Drawing.Point(370, 0);
-            this.label4.Name = "label4";
-            this.label4.Size = new System.Drawing.Size(96, 16);
-            this.label4.TabIndex = 4;
-            this.label4.Text = "Normalize";
-            this.label4.TextAlign = System.Drawing.ContentAlignment.MiddleCenter;
+            this.lbl_Normalize.Anchor = ((System.Windows.Forms.AnchorStyles) (System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right));
+            this.lbl_Normalize.Location = new System.Drawing.Point(370, 0);
+            this.lbl_Normalize.Name = "lbl_Normalize";
+            this.lbl_Normalize.Size = new System.Drawing.Size(96, 16);
+            this.lbl_Normalize.TabIndex = 4;
+            this.lbl_Normalize.Text = "Normalize";
+            this.lbl_Normalize.TextAlign = System.Drawing.ContentAlignment.MiddleCenter;
             // 
             // lbl_Max
             // 
@@ -445,22 +445,22 @@ namespace MeldaRel.Phidgets.UI
                 sensorLabels[i] = new Label();
 
                 
-                TrackBar ttMin = sensorTrackBars[i];
-                Label ltMin = sensorTrackBarLabels[i];
-                Label lMin = sensorLabels[i];
-                ComboBox cbMin = sensorComboBoxes[i];
-                TrackBar tMin = sensorMinTrackBars[i];
+                TrackBar valueTrackBar = sensorTrackBars[i];
+                Label valueTrackBarLabel = sensorTrackBarLabels[i];
+                Label valueLabel = sensorLabels[i];
+                ComboBox sensitivityComboBox = sensorComboBoxes[i];
+                TrackBar minTrackBar = sensorMinTrackBars[i];
 
                 // All controls in a row share the top of that row's value track bar, and each row
                 // is one track bar height further down. The bar is newly created here, so this is
                 // its default height.
-                top = i * ttMin.Height;
+                top = i * valueTrackBar.Height;
                 sensorMaxTrackBars[i].Top = top;
-                tMin.Top = top;
-                cbMin.Top = top;
-                lMin.Top = top;
-                ltMin.Top = top;
-                ttMin.Top = top;
+                minTrackBar.Top = top;
+                sensitivityComboBox.Top = top;
+                valueLabel.Top = top;
+                valueTrackBarLabel.Top = top;
+                valueTrackBar.Top = top;
 
 
                 //put the max trackbar under the max label
@@ -474,9 +474,9 @@ namespace MeldaRel.Phidgets.UI
                 sensorMinTrackBars[i].Width = lbl_Min.Width;
                 sensorMinTrackBars[i].Scroll+=sensorMinTrackBars_ScrollHandler;
                 sensorMaxTrackBars[i].Minimum=
-                    sensorMinTrackBars[i].Minimum=(int)0;
+                    sensorMinTrackBars[i].Minimum=0;
                 sensorMaxTrackBars[i].Maximum=
-                    sensorMinTrackBars[i].Maximum=(int)1000;
+                    sensorMinTrackBars[i].Maximum=1000;
                 // The Minimum and Maximum must be set before Value. The device's normalisation
                 // bounds must fall within 0..1000, or these setters throw.
                 sensorMinTrackBars[i].Value=ik.Sensors[i].NormalizeMinimum;
@@ -636,8 +636,8 @@ namespace MeldaRel.Phidgets.UI
         /// </summary>
         private static System.Drawing.Color BlendColors(System.Drawing.Color c1, System.Drawing.Color c2, int n, int m)
         {
-            int absolute = m - n;
-            return System.Drawing.Color.FromArgb(((n * c1.R) + (absolute * c2.R)) / m,((n * c1.G) + (absolute * c2.G)) / m,((n * c1.B) + (absolute * c2.B)) / m);
+            int complement = m - n;
+            return System.Drawing.Color.FromArgb(((n * c1.R) + (complement * c2.R)) / m,((n * c1.G) + (complement * c2.G)) / m,((n * c1.B) + (complement * c2.B)) / m);
         }
         private void changeSensorColorTimer_Tick(object sender, System.EventArgs e)
         {
@@ -684,7 +684,7 @@ namespace MeldaRel.Phidgets.UI
                 for (int i=0;i<outputCheckBoxes.Length;i++)
                 {
                     // The checkbox's position in the array is the output index on the board.
-                    if (sender == outputCheckBoxes[i]) this.ik.Outputs[i].State = (bool)(outputCheckBoxes[i]).Checked;
+                    if (sender == outputCheckBoxes[i]) this.ik.Outputs[i].State = outputCheckBoxes[i].Checked;
                 }
             }
         }
