@@ -21,7 +21,7 @@ namespace MeldaRel.Phidgets
         private float[] motorPosition = new float[4];
 
         // shared dictionary access variables
-        private bool initializedSharing = false; // to prevent re-locking the dictioary
+        private bool initializedSharing = false; // to prevent re-locking the dictionary
 
         // smooth movement vars
         private float toChange = 0;

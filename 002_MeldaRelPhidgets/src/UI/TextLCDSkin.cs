@@ -9,7 +9,7 @@ namespace MeldaRel.Phidgets.UI
 	public class TextLCDSkin : System.Windows.Forms.UserControl, IPhidgetComponentSkin
 	{
 		private System.Windows.Forms.GroupBox textlcdGroupBox;
-		private System.Windows.Forms.TextBox textBox1;
+		private System.Windows.Forms.TextBox displayTextBox;
 		private System.EventHandler textlcd_AttachHandler;
 		private System.EventHandler textlcd_DetachHandler;
 		private System.Windows.Forms.CheckBox cb_BackLight;
@@ -57,14 +57,14 @@ namespace MeldaRel.Phidgets.UI
 		{
 			this.textlcdGroupBox = new System.Windows.Forms.GroupBox();
 			this.cb_BackLight = new System.Windows.Forms.CheckBox();
-			this.textBox1 = new System.Windows.Forms.TextBox();
+			this.displayTextBox = new System.Windows.Forms.TextBox();
 			this.textlcdGroupBox.SuspendLayout();
 			this.SuspendLayout();
 			// 
 			// textlcdGroupBox
 			// 
 			this.textlcdGroupBox.Controls.Add(this.cb_BackLight);
-			this.textlcdGroupBox.Controls.Add(this.textBox1);
+			this.textlcdGroupBox.Controls.Add(this.displayTextBox);
 			this.textlcdGroupBox.Dock = System.Windows.Forms.DockStyle.Fill;
 			this.textlcdGroupBox.Enabled = false;
 			this.textlcdGroupBox.Location = new System.Drawing.Point(0, 0);
@@ -87,19 +87,19 @@ namespace MeldaRel.Phidgets.UI
 			this.cb_BackLight.Text = "BackLight";
 			this.cb_BackLight.CheckedChanged += new System.EventHandler(this.cb_BackLight_CheckedChanged);
 			// 
-			// textBox1
+			// displayTextBox
 			// 
-			this.textBox1.Anchor = ((System.Windows.Forms.AnchorStyles)((((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom) 
+			this.displayTextBox.Anchor = ((System.Windows.Forms.AnchorStyles)((((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom) 
 				| System.Windows.Forms.AnchorStyles.Left) 
 				| System.Windows.Forms.AnchorStyles.Right)));
-			this.textBox1.Font = new System.Drawing.Font("Microsoft Sans Serif", 12F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((System.Byte)(0)));
-			this.textBox1.Location = new System.Drawing.Point(8, 16);
-			this.textBox1.Multiline = true;
-			this.textBox1.Name = "textBox1";
-			this.textBox1.Size = new System.Drawing.Size(368, 208);
-			this.textBox1.TabIndex = 0;
-			this.textBox1.Text = "Type Text Here";
-			this.textBox1.TextChanged += new System.EventHandler(this.textBox1_TextChanged);
+			this.displayTextBox.Font = new System.Drawing.Font("Microsoft Sans Serif", 12F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((System.Byte)(0)));
+			this.displayTextBox.Location = new System.Drawing.Point(8, 16);
+			this.displayTextBox.Multiline = true;
+			this.displayTextBox.Name = "displayTextBox";
+			this.displayTextBox.Size = new System.Drawing.Size(368, 208);
+			this.displayTextBox.TabIndex = 0;
+			this.displayTextBox.Text = "Type Text Here";
+			this.displayTextBox.TextChanged += new System.EventHandler(this.displayTextBox_TextChanged);
 			// 
 			// TextLCDSkin
 			// 
@@ -161,7 +161,7 @@ namespace MeldaRel.Phidgets.UI
 			textlcdGroupBox.Text = "TextLCD - Serial# " + textlcd.PhidgetDevice.SerialNumber.ToString();
 			// Limits typing to what the panel can show, so the box never holds more than the
 			// Display setter keeps.
-			textBox1.MaxLength = textlcd.NumColumns * textlcd.NumRows;
+			displayTextBox.MaxLength = textlcd.NumColumns * textlcd.NumRows;
 			textlcdGroupBox.Enabled = true;
 		}
 
@@ -176,10 +176,10 @@ namespace MeldaRel.Phidgets.UI
 		
 		}
 
-		private void textBox1_TextChanged(object sender, System.EventArgs e)
+		private void displayTextBox_TextChanged(object sender, System.EventArgs e)
 		{
 			// Every keystroke rewrites all rows of the panel.
-			textlcd.Display = textBox1.Text;
+			textlcd.Display = displayTextBox.Text;
 		}
 
 		private void cb_BackLight_CheckedChanged(object sender, System.EventArgs e)

@@ -6,11 +6,11 @@ using MeldaRel.Phidgets;
 
 namespace MeldaRel.Phidgets.UI {
 	public class WeightSensorSkin : System.Windows.Forms.UserControl, IPhidgetComponentSkin {
-		private System.Windows.Forms.GroupBox groupBox1;
-		private System.Windows.Forms.Panel panel1;
+		private System.Windows.Forms.GroupBox weightSensorGroupBox;
+		private System.Windows.Forms.Panel settingsPanel;
 		private System.Windows.Forms.CheckBox imperialCheck;
-		private System.Windows.Forms.NumericUpDown numericUpDown1;
-		private System.Windows.Forms.Label label1;
+		private System.Windows.Forms.NumericUpDown triggerUpDown;
+		private System.Windows.Forms.Label triggerLabel;
 		private System.Windows.Forms.Label unitLabel;
 		private System.Windows.Forms.Label weightLabel;
 private WeightSensor weightSensor = null;
@@ -51,42 +51,42 @@ private WeightSensor weightSensor = null;
 		/// the contents of this method with the code editor.
 		/// </summary>
 		private void InitializeComponent() {
-			this.groupBox1 = new System.Windows.Forms.GroupBox();
-			this.panel1 = new System.Windows.Forms.Panel();
+			this.weightSensorGroupBox = new System.Windows.Forms.GroupBox();
+			this.settingsPanel = new System.Windows.Forms.Panel();
 			this.imperialCheck = new System.Windows.Forms.CheckBox();
-			this.numericUpDown1 = new System.Windows.Forms.NumericUpDown();
-			this.label1 = new System.Windows.Forms.Label();
+			this.triggerUpDown = new System.Windows.Forms.NumericUpDown();
+			this.triggerLabel = new System.Windows.Forms.Label();
 			this.unitLabel = new System.Windows.Forms.Label();
 			this.weightLabel = new System.Windows.Forms.Label();
-			this.groupBox1.SuspendLayout();
-			this.panel1.SuspendLayout();
-			((System.ComponentModel.ISupportInitialize)(this.numericUpDown1)).BeginInit();
+			this.weightSensorGroupBox.SuspendLayout();
+			this.settingsPanel.SuspendLayout();
+			((System.ComponentModel.ISupportInitialize)(this.triggerUpDown)).BeginInit();
 			this.SuspendLayout();
 			// 
-			// groupBox1
+			// weightSensorGroupBox
 			// 
-			this.groupBox1.Controls.Add(this.unitLabel);
-			this.groupBox1.Controls.Add(this.weightLabel);
-			this.groupBox1.Controls.Add(this.panel1);
-			this.groupBox1.Dock = System.Windows.Forms.DockStyle.Fill;
-			this.groupBox1.Enabled = false;
-			this.groupBox1.Location = new System.Drawing.Point(0, 0);
-			this.groupBox1.Name = "groupBox1";
-			this.groupBox1.Size = new System.Drawing.Size(200, 72);
-			this.groupBox1.TabIndex = 6;
-			this.groupBox1.TabStop = false;
-			this.groupBox1.Text = "Weightsensor - Not Attached";
+			this.weightSensorGroupBox.Controls.Add(this.unitLabel);
+			this.weightSensorGroupBox.Controls.Add(this.weightLabel);
+			this.weightSensorGroupBox.Controls.Add(this.settingsPanel);
+			this.weightSensorGroupBox.Dock = System.Windows.Forms.DockStyle.Fill;
+			this.weightSensorGroupBox.Enabled = false;
+			this.weightSensorGroupBox.Location = new System.Drawing.Point(0, 0);
+			this.weightSensorGroupBox.Name = "weightSensorGroupBox";
+			this.weightSensorGroupBox.Size = new System.Drawing.Size(200, 72);
+			this.weightSensorGroupBox.TabIndex = 6;
+			this.weightSensorGroupBox.TabStop = false;
+			this.weightSensorGroupBox.Text = "Weightsensor - Not Attached";
 			// 
-			// panel1
+			// settingsPanel
 			// 
-			this.panel1.Controls.Add(this.imperialCheck);
-			this.panel1.Controls.Add(this.numericUpDown1);
-			this.panel1.Controls.Add(this.label1);
-			this.panel1.Dock = System.Windows.Forms.DockStyle.Bottom;
-			this.panel1.Location = new System.Drawing.Point(3, 45);
-			this.panel1.Name = "panel1";
-			this.panel1.Size = new System.Drawing.Size(194, 24);
-			this.panel1.TabIndex = 6;
+			this.settingsPanel.Controls.Add(this.imperialCheck);
+			this.settingsPanel.Controls.Add(this.triggerUpDown);
+			this.settingsPanel.Controls.Add(this.triggerLabel);
+			this.settingsPanel.Dock = System.Windows.Forms.DockStyle.Bottom;
+			this.settingsPanel.Location = new System.Drawing.Point(3, 45);
+			this.settingsPanel.Name = "settingsPanel";
+			this.settingsPanel.Size = new System.Drawing.Size(194, 24);
+			this.settingsPanel.TabIndex = 6;
 			// 
 			// imperialCheck
 			// 
@@ -97,37 +97,37 @@ private WeightSensor weightSensor = null;
 			this.imperialCheck.Text = "Use imperial";
 			this.imperialCheck.CheckedChanged += new System.EventHandler(this.imperialCheck_CheckedChanged);
 			// 
-			// numericUpDown1
+			// triggerUpDown
 			// 
-			this.numericUpDown1.DecimalPlaces = 1;
-			this.numericUpDown1.Increment = new System.Decimal(new int[] {
+			this.triggerUpDown.DecimalPlaces = 1;
+			this.triggerUpDown.Increment = new System.Decimal(new int[] {
 																																			 1,
 																																			 0,
 																																			 0,
 																																			 65536});
-			this.numericUpDown1.Location = new System.Drawing.Point(40, 2);
-			this.numericUpDown1.Minimum = new System.Decimal(new int[] {
+			this.triggerUpDown.Location = new System.Drawing.Point(40, 2);
+			this.triggerUpDown.Minimum = new System.Decimal(new int[] {
 																																 1,
 																																 0,
 																																 0,
 																																 65536});
-			this.numericUpDown1.Name = "numericUpDown1";
-			this.numericUpDown1.Size = new System.Drawing.Size(64, 20);
-			this.numericUpDown1.TabIndex = 5;
-			this.numericUpDown1.Value = new System.Decimal(new int[] {
+			this.triggerUpDown.Name = "triggerUpDown";
+			this.triggerUpDown.Size = new System.Drawing.Size(64, 20);
+			this.triggerUpDown.TabIndex = 5;
+			this.triggerUpDown.Value = new System.Decimal(new int[] {
 																																 5,
 																																 0,
 																																 0,
 																																 65536});
-			this.numericUpDown1.ValueChanged += new System.EventHandler(this.numericUpDown1_ValueChanged);
+			this.triggerUpDown.ValueChanged += new System.EventHandler(this.triggerUpDown_ValueChanged);
 			// 
-			// label1
+			// triggerLabel
 			// 
-			this.label1.Location = new System.Drawing.Point(0, 2);
-			this.label1.Name = "label1";
-			this.label1.Size = new System.Drawing.Size(48, 16);
-			this.label1.TabIndex = 6;
-			this.label1.Text = "Trigger";
+			this.triggerLabel.Location = new System.Drawing.Point(0, 2);
+			this.triggerLabel.Name = "triggerLabel";
+			this.triggerLabel.Size = new System.Drawing.Size(48, 16);
+			this.triggerLabel.TabIndex = 6;
+			this.triggerLabel.Text = "Trigger";
 			// 
 			// unitLabel
 			// 
@@ -155,12 +155,12 @@ private WeightSensor weightSensor = null;
 			// 
 			// WeightSensorSkin
 			// 
-			this.Controls.Add(this.groupBox1);
+			this.Controls.Add(this.weightSensorGroupBox);
 			this.Name = "WeightSensorSkin";
 			this.Size = new System.Drawing.Size(200, 72);
-			this.groupBox1.ResumeLayout(false);
-			this.panel1.ResumeLayout(false);
-			((System.ComponentModel.ISupportInitialize)(this.numericUpDown1)).EndInit();
+			this.weightSensorGroupBox.ResumeLayout(false);
+			this.settingsPanel.ResumeLayout(false);
+			((System.ComponentModel.ISupportInitialize)(this.triggerUpDown)).EndInit();
 			this.ResumeLayout(false);
 
 		}
@@ -217,18 +217,18 @@ private WeightSensor weightSensor = null;
 			// The controls' current settings are pushed to the device on each attach, so the UI
 			// and hardware agree after a reconnect.
 			this.WeightSensor.UseImperial = imperialCheck.Checked;
-			this.WeightSensor.WeightChangeTrigger = (double)numericUpDown1.Value;
+			this.WeightSensor.WeightChangeTrigger = (double)triggerUpDown.Value;
 		
 			// Shows the current reading right away instead of waiting for the first change event.
 			weightLabel.Text = weightSensor.Weight.ToString("0.00");
-			groupBox1.Text = "Weightsensor - Attached";
-			groupBox1.Enabled = true;
+			weightSensorGroupBox.Text = "Weightsensor - Attached";
+			weightSensorGroupBox.Enabled = true;
 		}
 
 		private void OnDetach (object sender, EventArgs e) {
 			weightLabel.Text = "---";
-			groupBox1.Text = "Weightsensor - Not Attached";
-			groupBox1.Enabled = false;
+			weightSensorGroupBox.Text = "Weightsensor - Not Attached";
+			weightSensorGroupBox.Enabled = false;
 		}
 
 		private void OnWeightChange (object sender, WeightChangeEventArgs e) {
@@ -240,8 +240,8 @@ private WeightSensor weightSensor = null;
 		/// Fires during InitializeComponent when the designer sets Value, and any time the user
 		/// changes it.
 		/// </summary>
-		private void numericUpDown1_ValueChanged(object sender, System.EventArgs e) {
-			this.WeightSensor.WeightChangeTrigger = (double)numericUpDown1.Value;
+		private void triggerUpDown_ValueChanged(object sender, System.EventArgs e) {
+			this.WeightSensor.WeightChangeTrigger = (double)triggerUpDown.Value;
 		}
 
 		/// <summary>
