@@ -135,19 +135,19 @@ namespace ItemTemplate
 			this.currentUserName  = (string)sd[currentUserKey];
 			// The tile entry's "place" value is a path; its "/colour" child must hold int "red",
 			// "green" and "blue" values, or the casts throw.
-			string path2 = (sd[this.key] as Map)["place"] as string;
-			Map colortemp = sd[path2 + "/colour"] as Map; 
+			string placePath = (sd[this.key] as Map)["place"] as string;
+			Map placeColour = sd[placePath + "/colour"] as Map; 
 			this.colour = new ColourGenerator(
-				Color.FromArgb((int)colortemp["red"],
-				(int)colortemp["green"], (int)colortemp["blue"]));
+				Color.FromArgb((int)placeColour["red"],
+				(int)placeColour["green"], (int)placeColour["blue"]));
 			// A slave's tile takes the place's colour, so it is made once Colour is set.
 			if (!master)
 				this.tile = new SlaveTile(this);
 			//Name of the user who shared this tile.
-			Map shared = ((Map)this.sd[this.key]);
-			string owner_key = (string)shared["owner"];
+			Map shared = (Map)this.sd[this.key];
+			string ownerKey = (string)shared["owner"];
 			// The tile's "owner" value is itself a key, so the owner's name takes a second lookup.
-			this.ownerName = (string)this.sd[owner_key];
+			this.ownerName = (string)this.sd[ownerKey];
 
 			//Setting up the subscription.
 			this.msgSub = new Subscription();
@@ -296,7 +296,7 @@ namespace ItemTemplate
 			Map entry = new Map();
 			entry["sender"] = this.currentUserName;
 			entry["message"] = this.Message;
-			// Writing to "#-0" adds a new entry at the end of the vector, which is the "Added"
+			// Writing to "#-0" adds a new entry at the end of the vector, which is the "Add"
 			// notification msgSub_Notified reacts to.
 			sd[key+"/messages#-0"] = entry;
 		}

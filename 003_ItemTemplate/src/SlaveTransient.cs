@@ -31,8 +31,8 @@ namespace ItemTemplate
 			this.sendButton = new Button();
 			// The button takes the dark shade and the text takes the base shade, so they contrast
 			// within the item's colour set.
-			this.sendButton.BackColor = (this.main.Colour.DarkColour);
-			this.sendButton.ForeColor = (this.main.Colour.BaseColour);
+			this.sendButton.BackColor = this.main.Colour.DarkColour;
+			this.sendButton.ForeColor = this.main.Colour.BaseColour;
 			// Message is read once here, so the caption does not follow a later change of owner
 			// name.
 			this.sendButton.Text = "Say \"" + main.Message + "\"";

@@ -51,7 +51,7 @@ namespace ItemTemplate
 			InitializeComponent();
 			this.main = main;
 			//Add all the messages we've gotten so far.
-			foreach (Map entry in this.main.AllEntries as SharedDictionary.Vector)
+			foreach (Map entry in this.main.AllEntries)
 			{
 				// Each entry is cast to Map, so a message stored as anything else breaks the loop.
 				AddMessage(entry["sender"] as string,
