@@ -868,7 +868,10 @@ namespace MeldaRel.Networking {
         {
 			encrypted = true;
 			lock (this) {
-				using (ICryptoTransform trx = desout.CreateEncryptor()) {
+				DESCryptoServiceProvider des = desout;
+				if (null == des)
+					return;	// HandleError has let the keys go: the connection is closing, so the message is dropped
+				using (ICryptoTransform trx = des.CreateEncryptor()) {
 					buf = trx.TransformFinalBlock(buf, ofs, len);
 					ofs = 0;
 					len = buf.Length;
