@@ -33,7 +33,7 @@ namespace ItemTemplate
 		public ItemTemplate()
 		{
 			this.tile = new Tile();
-			transients = new ArrayList();
+			transients = ArrayList.Synchronized(new ArrayList());	// notifications arrive on a pool thread
 		}
 
 		#endregion
@@ -232,7 +232,7 @@ namespace ItemTemplate
 					tile.ChangeText(entry["sender"] as string,
 						entry["message"] as string);
 					//Go through all transients and update them as well.
-					foreach (Transient t in transients)
+					foreach (Transient t in transients.ToArray())	// a copy: the host may open or close one meanwhile
 					{
 						t.AddMessage(
 							entry["sender"] as string,
