@@ -912,10 +912,7 @@ namespace MeldaRel.Networking {
 					}
 					else {
 						SetStatus(ConnectionStatus.Closing);
-						if(null != socket) {
-							socket.Close();
-							socket = null;
-						}
+						CloseSocket();
 						if(null != firewall) {
 							firewall.Dispose();
 							firewall = null;
